@@ -48,7 +48,7 @@ namespace PdkFriendServer.Logic
             GamePack = new PdkGamePack();
         }
 
-        /// <summary>根据 BotTypes 初始化 bot（3人对局）— 格式 ["NEURAL"] 或 ["ISMCTS"]</summary>
+        /// <summary>根据 BotTypes 初始化 bot（3人对局）— 每座一个："ISMCTS"（默认）、"NEURAL"、"SOISMCTS"、"PDK"</summary>
         private void InitBots()
         {
             _bots = new IPdkBot[3];
@@ -57,8 +57,12 @@ namespace PdkFriendServer.Logic
                 string bt = BotTypes != null && i < BotTypes.Length ? BotTypes[i] : null;
                 if (bt == "NEURAL")
                     _bots[i] = new NeuralBot("model.onnx", 0.1f);
+                else if (bt == "SOISMCTS")
+                    _bots[i] = new SOIsmctsBot();
+                else if (bt == "PDK")
+                    _bots[i] = new PdkBot();
                 else
-                    _bots[i] = new IsmctsBot(iterations: 800);
+                    _bots[i] = new IsmctsBot(simulations: 800);
             }
         }
 
@@ -105,7 +109,7 @@ namespace PdkFriendServer.Logic
             {
                 GamePack.Init(3);
                 GamePack.Info.PlayNum = 3;
-                Rule = new GameFix.PaoDeKuaiF.PdkRule() { GuanPai = true, BiYa = true, ShouJu3 = true, SiDai3 = true, BaoZhuang = true, ZhaDanDeFen = true };
+                Rule = LocalRule();
             }
 
             // LoadInit clears logicMemory first, so WarCount and ShangYou are written back
@@ -141,6 +145,9 @@ namespace PdkFriendServer.Logic
             if (DeskGameDo.desk.deskinfo.rule.RuleEx.AutoDeposit > 0) return;
             DeskGameDo.desk.deskinfo.rule.RuleEx.AutoDeposit = Rule.TuoGuanNum * 60;
         }
+
+        /// <summary>The rules of a local game, which has no room rule string.</summary>
+        private static PdkRule LocalRule() => new PdkRule() { GuanPai = true, BiYa = true, ShouJu3 = true, SiDai3 = true, BaoZhuang = true, ZhaDanDeFen = true };
 
         public void DoTime()
         {
@@ -301,8 +308,12 @@ namespace PdkFriendServer.Logic
                     }
                 }
 
-                // With no bidders, BaoPos stays 0 and normal scoring is used.
-                if (baoNum == 1)
+                // With no bidders, BaoPos stays 0, the first player leads and normal scoring is used.
+                if (baoNum == 0)
+                {
+                    GamePack.Info.WhoPlay = GamePack.Info.FistPlay;
+                }
+                else if (baoNum == 1)
                 {
                     GamePack.Info.WhoPlay = baoIndexs[0];
                     GamePack.Info.BaoPos = GamePack.Info.WhoPlay;
@@ -851,7 +862,7 @@ namespace PdkFriendServer.Logic
                 File.Delete("output.txt");
             }
 
-            string path2 = !string.IsNullOrWhiteSpace(path) ? path : "./test";
+            string path2 = "./test";
             if (!Directory.Exists(path2))
             {
                 Directory.CreateDirectory(path2);
@@ -869,6 +880,9 @@ namespace PdkFriendServer.Logic
             if (!string.IsNullOrWhiteSpace(path))
             {
                 GamePack = JsonPack.GetData<PdkGamePack>(File.ReadAllText(path));
+                Rule = LocalRule();
+                // The pack was saved while waiting for WhoPlay, so that input comes first.
+                WaitWanJiaShuRu();
             }
 
             while (menu)
@@ -1187,9 +1201,7 @@ namespace PdkFriendServer.Logic
                     if (li != null && li.Count > 3)
                     {
                         feijiPos = i;
-                        // This log reads DeskGameDo.desk, so in local test mode it throws. The
-                        // catch below then logs it and no swap is made.
-                        Log($"飞机数量：{string.Join(",", li)},飞机位置:{feijiPos + 1},房号：{DeskGameDo.desk.deskinfo.roomNum}", DebugLevel.Warning);
+                        Log($"飞机数量：{string.Join(",", li)},飞机位置:{feijiPos + 1},房号：{DeskGameDo?.desk.deskinfo.roomNum}", DebugLevel.Warning);
                         break;
                     }
                 }
