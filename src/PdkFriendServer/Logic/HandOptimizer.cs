@@ -307,7 +307,7 @@ public static class HandOptimizer
         var singles = counts.Where(c => c.Key != 16 && c.Value >= 1).OrderBy(c => c.Key).Select(c => c.Key);
         foreach (int gn in singles)
         {
-            for (int i = 0; i < Math.Min(counts[gn], needed - pool.Count); i++) pool.Add(gn);
+            for (int i = 0, take = Math.Min(counts[gn], needed - pool.Count); i < take; i++) pool.Add(gn);
             if (pool.Count >= needed) break;
         }
         return pool.Count >= needed ? pool : null;
