@@ -10,12 +10,7 @@ public class CardRulesTests
     private static bool Classify(string play, string rest, PdkRule rule, out PlayOutCardPdkF outCard)
     {
         var hand = Hand(play + " " + rest);
-        var selected = hand.Take(0).ToList();
-        foreach (var rank in Ranks(Hand(play)).Distinct())
-        {
-            selected.AddRange(hand.Where(c => c.GameNum == rank).Take(Ranks(Hand(play)).Count(r => r == rank)));
-        }
-        return PdkCardAlgorithm.GetOutCard(selected.ToArray(), hand, rule, out outCard);
+        return PdkCardAlgorithm.GetOutCard(Pick(hand, play), hand, rule, out outCard);
     }
 
     [Theory]

@@ -34,6 +34,13 @@ internal static class Cards
         Pos = (byte)pos, Type = type, GameNum = (byte)gameNum, Ids = cards.Select(c => c.ID).ToArray(),
     };
 
+    /// <summary>Cards of the given ranks taken from a hand, in the hand's order.</summary>
+    public static TCardInfoPdkF[] Pick(TCardInfoPdkF[] hand, string ranks)
+    {
+        var wanted = Ranks(Hand(ranks)).ToList();
+        return hand.Where(c => wanted.Remove(c.GameNum)).ToArray();
+    }
+
     public static int[] Ranks(IEnumerable<TCardInfoPdkF> cards) => cards.Select(c => (int)c.GameNum).ToArray();
 
     private static int Rank(string r) => r switch { "J" => 11, "Q" => 12, "K" => 13, "A" => 14, "2" => 16, _ => int.Parse(r) };

@@ -90,13 +90,9 @@ public class HostedTableTests
         public bool Play(int seat, string ranks, CardType1? type = null, int? rank = null)
         {
             var hand = Memory.CardPack.Cards[seat - 1].CardInfos.Where(c => c.GameState == 1).ToArray();
-            var cards = new List<TCardInfoPdkF>();
-            foreach (int r in Ranks(Hand(ranks)))
-            {
-                cards.Add(hand.First(c => c.GameNum == r && !cards.Contains(c)));
-            }
-            PdkCardAlgorithm.GetOutCard(cards.ToArray(), hand, new PdkRule { SiDai2 = true, SiDai3 = true, AAAIsZhaDan = true }, out var play);
-            return Send(Claim(seat, cards.ToArray(), type ?? play.Type, rank ?? play.GameNum));
+            var cards = Pick(hand, ranks);
+            PdkCardAlgorithm.GetOutCard(cards, hand, new PdkRule { SiDai2 = true, SiDai3 = true, AAAIsZhaDan = true }, out var play);
+            return Send(Claim(seat, cards, type ?? play.Type, rank ?? play.GameNum));
         }
 
         public bool Pass(int seat) => Send(Claim(seat, Array.Empty<TCardInfoPdkF>(), CardType1.CrfPdk, 0));
