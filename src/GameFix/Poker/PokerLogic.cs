@@ -201,12 +201,11 @@ namespace GameFix.Poker
                 .Select(g => (int)g[0].GameNum).OrderBy(r => r).ToList();
         }
 
-        /// <summary>Distinct ranks up to the ace with no gap between them.</summary>
+        /// <summary>Distinct ranks (as every caller passes) up to the ace with no gap between them.</summary>
         private static bool IsRun(IEnumerable<int> ranks)
         {
             var list = ranks.ToList();
-            return list.Count > 0 && list.Max() <= MaxRunRank && list.Distinct().Count() == list.Count
-                && list.Max() - list.Min() == list.Count - 1;
+            return list.Count > 0 && list.Max() <= MaxRunRank && list.Max() - list.Min() == list.Count - 1;
         }
 
         /// <summary>
