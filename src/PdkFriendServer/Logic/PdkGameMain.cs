@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using GameData;
@@ -36,10 +37,17 @@ namespace PdkFriendServer.Logic
         /// <summary>bot（3人对局用）</summary>
         private IPdkBot[] _bots = null!;
         /// <summary>
-        /// The seed is the low 32 bits of the current tick count, so the deal order changes with
-        /// each run.
+        /// Draws from the system's cryptographic generator, so no deal can be predicted or repeated
+        /// by another table.
         /// </summary>
-        public readonly Random Random = new Random((int)DateTime.UtcNow.Ticks);
+        public readonly Random Random = new CryptoRandom();
+
+        /// <summary>The Random the deal calls, each number drawn from RandomNumberGenerator.</summary>
+        private sealed class CryptoRandom : Random
+        {
+            public override int Next(int maxValue) => RandomNumberGenerator.GetInt32(maxValue);
+            public override int Next(int minValue, int maxValue) => RandomNumberGenerator.GetInt32(minValue, maxValue);
+        }
         public int TimeNum = 0;
 
         public PdkGameMain(PdkGameDo _gamedo)
@@ -754,6 +762,12 @@ namespace PdkFriendServer.Logic
                             byte wan, baozhuang2;
                             byte.TryParse(ss[0], out wan);
                             byte.TryParse(ss[1], out baozhuang2);
+                            // A seat that does not parse (0) or is past the table is asked again.
+                            if (wan < 1 || wan > GamePack.Info.PlayNum)
+                            {
+                                Log("检测不合格，输入非法值", DebugLevel.Info);
+                                continue;
+                            }
                             // The seat typed in becomes WhoPlay before checking, because CheckPack
                             // compares it.
                             GamePack.Info.WhoPlay = wan;  // 维护不变式：active seat == WhoPlay
@@ -1302,7 +1316,13 @@ namespace PdkFriendServer.Logic
             // differ by 1 are consecutive ranks. Example: triples of 9, 8 and 7 give [9,8,7].
             for (int i = 0; i < list.Count - 1; i++)
             {
-                if (list[i].x - 1 == list[i + 1].x)
+                if (list[i].x - 1 != list[i + 1].x)
+                {
+                    // A gap ends the run; a shorter run before it is not part of the flight.
+                    if (li.Count > 3) break;
+                    li.Clear();
+                }
+                else
                 {
                     if (!li.Contains(list[i].x))
                     {
