@@ -94,6 +94,7 @@ public class CardRulesTests
         Assert.True(PdkCardAlgorithm.CheckHaveBigger(Play(CardType1.DUI_ZI, 16, Hand("2 2")), Hand("3 3 3 3"), null));
         Assert.True(PdkCardAlgorithm.CheckHaveBigger(Play(CardType1.DUI_ZI, 16, Hand("2 2")), Hand("A A A"), null, true));
         Assert.False(PdkCardAlgorithm.CheckHaveBigger(Play(CardType1.DUI_ZI, 16, Hand("2 2")), Hand("A A A"), null, false));
+        Assert.True(PdkCardAlgorithm.CheckHaveBigger(Play(CardType1.ZHADAN, 13, Hand("K K K K")), Hand("A A A 5"), null, true));
     }
 
     [Fact]
@@ -116,11 +117,11 @@ public class CardRulesTests
         var pairs = PdkCardAlgorithm.GetTipCard(Play(CardType1.LIANDUI, 3, Hand("3 3 4 4")), Hand("5 5 6 6 7 7 9 9"), null);
         Assert.Equal(new[] { new[] { 6, 6, 7, 7 }, new[] { 5, 5, 6, 6 } }, pairs.Select(Ranks));
 
-        var withBomb = PdkCardAlgorithm.GetTipCard(Play(CardType1.DUI_ZI, 10, Hand("10 10")), Hand("J J 4 4 4 4"), null);
-        Assert.Equal(new[] { new[] { 11, 11 }, new[] { 4, 4, 4, 4 } }, withBomb.Select(Ranks));
+        var withBombs = PdkCardAlgorithm.GetTipCard(Play(CardType1.DUI_ZI, 10, Hand("10 10")), Hand("J J 4 4 4 4 3 3 3 3"), null);
+        Assert.Equal(new[] { new[] { 11, 11 }, new[] { 4, 4, 4, 4 }, new[] { 3, 3, 3, 3 } }, withBombs.Select(Ranks));
         Assert.Single(PdkCardAlgorithm.GetTipCard(Play(CardType1.DUI_ZI, 10, Hand("10 10")), Hand("J J 4 4 4 4"), null, false, true));
 
-        var bombs = PdkCardAlgorithm.GetTipCard(Play(CardType1.ZHADAN, 5, Hand("5 5 5 5")), Hand("9 9 9 9 6"), null);
+        var bombs = PdkCardAlgorithm.GetTipCard(Play(CardType1.ZHADAN, 5, Hand("5 5 5 5")), Hand("9 9 9 9 6 4 4 4 4"), null);
         Assert.Equal(new[] { new[] { 9, 9, 9, 9 } }, bombs.Select(Ranks));
         Assert.Empty(PdkCardAlgorithm.GetTipCard(Play(CardType1.ZHADAN, 10, Hand("10 10 10 10")), Hand("9 9 9 9 6"), null));
     }

@@ -241,15 +241,9 @@ namespace GameFix.PaoDeKuaiF
                     cardList = PokerLogic.GetLianCount<TCardInfoPdkF>(outCard, shoupai, 3, maxShouPai);
                     break;
                 case CardType.ZHADAN:
-                    List<TCardInfoPdkF> ziTaiTemp = null;
-                    PokerLogic.GetPlayZhaDan<TCardInfoPdkF>(shoupai, ref ziTaiTemp);
-                    // Here the flat bomb list is compared by its first card only and added as one
-                    // entry, without splitting multiple bombs.
-                    if (ziTaiTemp != null && ziTaiTemp.Count > 0)
-                    {
-                        if (ziTaiTemp[0].GameNum > outCard.GameNum)
-                            cardList.Add(ziTaiTemp);
-                    }
+                    // Each bomb above the one on the table is its own entry.
+                    PokerLogic.GetPlayZhaDans<TCardInfoPdkF>(shoupai, out var ziTaiTemp);
+                    cardList.AddRange(ziTaiTemp.Where(x => x[0].GameNum > outCard.GameNum));
                     break;
                 default: break;
             }
@@ -275,13 +269,9 @@ namespace GameFix.PaoDeKuaiF
             {
                 //先取单个炸弹 判断是否可以出炸弹
                 //开始判断玩家手中的大于当前出的牌的牌
-                List<TCardInfoPdkF> zhaDan = null;
-                PokerLogic.GetPlayZhaDan<TCardInfoPdkF>(shoupai, ref zhaDan);
-                if (zhaDan != null && zhaDan.Count > 0)
-                {
-                    // All bomb cards are added as a single entry, whatever their number.
-                    cardList.Add(zhaDan);
-                }
+                PokerLogic.GetPlayZhaDans<TCardInfoPdkF>(shoupai, out var zhaDans);
+                // Each bomb is its own entry.
+                cardList.AddRange(zhaDans);
             }
 
 
@@ -350,10 +340,9 @@ namespace GameFix.PaoDeKuaiF
                     if (cardList != null && cardList.Count > 0) return true;
                     break;
                 case CardType.ZHADAN:
-                    // When the hand has no bomb this returns false at once and skips the three-ace
-                    // check below; three aces never answer a bomb here.
+                    // With no bomb in hand only the three-ace check below can answer a bomb.
                     bool isOk = PokerLogic.GetPlayZhaDan<TCardInfoPdkF>(shouPai, ref cardList2);
-                    if (!isOk) return false;
+                    if (!isOk) break;
                     foreach (var item in cardList2)
                     {
                         if (item.GameNum > outCard.GameNum)
