@@ -26,6 +26,8 @@ public class LibraryTests
         var analysis = HandOptimizer.Analyze(hand);
         Assert.Equal(2, analysis.MinPlays);
         Assert.Equal(0.8, analysis.EfficiencyScore, 3);
+        Assert.Equal(new[] { "顺子5张3", "三张9", "对子J" }, analysis.OptimalGroups);
+        Assert.Equal(new[] { "连对3对3", "单张9" }, HandOptimizer.Analyze(Hand("3 3 4 4 5 5 9")).OptimalGroups);
         var straight = Play(CardType1.SHUN_ZI, 3, hand.Where(c => c.GameNum <= 7).ToArray());
         Assert.Equal(0.5, HandOptimizer.PlayEfficiency(hand, straight), 3);
     }
@@ -59,25 +61,54 @@ public class LibraryTests
         var view = new PdkBotView { MyHand = Hand("3 3 K"), MyPos = 1, ShenYuCard = new byte[] { 3, 3, 3 } };
         var tracker = TrackerAfterRanksFourToQueen(view);
         Assert.Equal(48 - 3 - 36, tracker.UnknownCount(view.MyHand));
+        Assert.Equal(tracker.UnknownCount(view.MyHand), tracker.GetUnknownPool(view.MyHand).Count);
         Assert.Equal(2, tracker.RemainingCount(3, view.MyHand));
         Assert.Equal(0, tracker.RemainingCount(9, view.MyHand));
-        Assert.Equal(2, tracker.BombsOutside(view.MyHand));
+        Assert.Equal(1, tracker.RemainingCount(16, view.MyHand));
+        Assert.Equal(0, tracker.BombsOutside(view.MyHand));
         Assert.False(tracker.IsAbsolutelyHighest(view.MyHand, 12, 2, CardType1.Double));
         Assert.True(tracker.IsAbsolutelyHighest(view.MyHand, 16, 1, CardType1.Single));
         Assert.False(tracker.CanAnyoneBeat(view.MyHand, Play(CardType1.Bomb, 16, Hand("2 2 2 2"))));
         Assert.True(tracker.CanAnyoneBeat(view.MyHand, Play(CardType1.Single, 13, Hand("K"))));
+
+        // Seat 2 passed on a pair of 3s: it may hold higher cards, but no higher pair.
+        view.MaxPlayCard = Play(CardType1.DUI_ZI, 3, new[] { Card(3, 3), Card(3, 4) }, 1);
+        tracker.Update(view);
+        tracker.Update(view);
+        view.ShenYuCard = new byte[] { 3, 2, 3 };
+        var seat2 = tracker.SampleOpponentHands(view.MyHand, view, new Random(1))[0];
+        Assert.Equal(2, seat2.Select(c => c.GameNum).Distinct().Count(r => r > 3));
     }
 
     [Fact]
-    public void EndgameSolver_LeadsTheCardNobodyBeatsBeforeTheLastOne()
+    public void CardTracker_BeatsARunUpToTheAceAndAMainRankWithKickers()
     {
-        var view = new PdkBotView
-        {
-            MyHand = Hand("2 3"), MyPos = 3, ShenYuCard = new byte[] { 1, 1, 2 }, Rule = new PdkRule(),
-        };
+        var tracker = new CardTracker();
+        // Only K K A A beats J J Q Q when the queens are held; only K K K A A A beats a J-Q plane when all four are.
+        var pairs = Hand("J J Q Q Q");
+        Assert.False(tracker.IsAbsolutelyHighest(pairs, 11, 4, CardType1.CountinuousTwo));
+        Assert.True(tracker.CanAnyoneBeat(pairs, Play(CardType1.CountinuousTwo, 11, Pick(pairs, "J J Q Q"))));
+        var plane = Hand("J J J Q Q Q Q");
+        Assert.False(tracker.IsAbsolutelyHighest(plane, 11, 6, CardType1.CountinuousPlaneWithTwo));
+        Assert.True(tracker.CanAnyoneBeat(plane, Play(CardType1.Plane, 11, Pick(plane, "J J J Q Q Q"))));
+
+        var withKickers = Hand("9 9 9 9 3 4");
+        Assert.True(tracker.CanAnyoneBeat(withKickers, Play(CardType1.ThreeWithTwo, 9, Pick(withKickers, "9 9 9 3 4"))));
+        Assert.True(tracker.CanAnyoneBeat(withKickers, Play(CardType1.FourWithTwo, 9, withKickers)));
+    }
+
+    [Theory]
+    [InlineData(1)]
+    [InlineData(3)]
+    public void EndgameSolver_LeadsTheCardNobodyBeatsBeforeTheLastOne(int seat)
+    {
+        var shenYu = new byte[] { 1, 1, 1 };
+        shenYu[seat - 1] = 2;
+        var view = new PdkBotView { MyHand = Hand("2 3"), MyPos = seat, ShenYuCard = shenYu, Rule = new PdkRule() };
         var tracker = TrackerAfterRanksFourToQueen(view);
         var play = EndgameSolver.Solve(view.MyHand, view, tracker, new Random(7));
         Assert.NotNull(play);
         Assert.Equal(16, play.Value.GameNum);
+        Assert.Equal(CardType1.Single, play.Value.Type);
     }
 }

@@ -142,6 +142,7 @@ public class LocalGameTests
         var cards = view.MyHand.Where(c => play.Ids.Contains(c.ID)).ToArray();
         Assert.Equal(play.Ids.Length, cards.Length);
         Assert.True(PdkCardAlgorithm.GetOutCard(cards, view.MyHand, view.Rule, out var outCard));
+        Assert.Equal(outCard.Type, play.Type);
         return outCard;
     }
 
@@ -151,8 +152,39 @@ public class LocalGameTests
     [InlineData("PDK")]
     public void Bots_LeadAPlayTheRulesAccept(string kind)
     {
-        IPdkBot bot = kind switch { "ISMCTS" => new IsmctsBot(), "SOISMCTS" => new SOIsmctsBot(), _ => new PdkBot() };
-        CheckedPlay(bot, LeadView());
+        CheckedPlay(Bot(kind), LeadView());
+    }
+
+    private static IPdkBot Bot(string kind) => kind switch
+    {
+        "ISMCTS" => new IsmctsBot(), "SOISMCTS" => new SOIsmctsBot(), "NEURAL" => new NeuralBot("model.onnx", 0f), _ => new PdkBot(),
+    };
+
+    [Theory]
+    [InlineData("ISMCTS")]
+    [InlineData("SOISMCTS")]
+    [InlineData("PDK")]
+    [InlineData("NEURAL")]
+    public void Bots_AnswerAStraightWithAStraightTypedAsOne(string kind)
+    {
+        var view = LeadView();
+        view.MyHand = Hand("4 5 6 7 8");
+        view.MyPos = view.WhoPlay = 2;
+        view.ShenYuCard = new byte[] { 11, 5, 16 };
+        view.MaxPlayCard = Play(CardType1.SHUN_ZI, 3, Enumerable.Range(3, 5).Select(r => Card(r, 2)).ToArray(), 1);
+        Assert.Equal(CardType1.SHUN_ZI, CheckedPlay(Bot(kind), view).Type);
+    }
+
+    [Theory]
+    [InlineData("ISMCTS")]
+    [InlineData("SOISMCTS")]
+    public void Bots_PlayTheFirstStepOfALockTyped(string kind)
+    {
+        var view = LeadView();
+        view.MyHand = Hand("2 2 2 2 A A");
+        var play = Bot(kind).DecidePlay(view);
+        Assert.Equal(CardType1.ZHADAN, play.Type);
+        Assert.Equal(4, play.Ids.Length);
     }
 
     [Fact]

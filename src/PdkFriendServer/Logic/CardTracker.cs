@@ -22,6 +22,8 @@ namespace PdkFriendServer.Logic
             public int Count;
         }
         private readonly List<PassConstraint>[] _opponentConstraints;
+        /// <summary>The ids a 48-card deck leaves out: the heart ace and the heart, club and diamond twos.</summary>
+        private static readonly byte[] NotDealt = { 14, 15, 28, 41 };
 
         public CardTracker()
         {
@@ -97,8 +99,7 @@ namespace PdkFriendServer.Logic
         public int UnknownCount(TCardInfoPdkF[] myHand)
         {
             int myCount = myHand.Count(c => c.GameState == 1);
-            // Assumes a 48-card deck; the pool built in GetUnknownPool enumerates all 52 ids, so
-            // the two counts differ whenever no cards are removed from that enumeration.
+            // A 48-card deck; GetUnknownPool leaves out the same four cards, so the two agree.
             return 48 - myCount - _seenCardIds.Count;
         }
 
@@ -107,16 +108,18 @@ namespace PdkFriendServer.Logic
         {
             int inMyHand = myHand.Count(c => c.GameState == 1 && c.GameNum == gameNum);
             int seen = CountSeenByRank(gameNum);
-            // Whatever is neither in this hand nor seen is assumed to be somewhere outside it.
-            // Example: two in hand and one seen leaves 4 - 2 - 1 = 1.
+            // Whatever is neither in this hand nor seen is assumed to be somewhere outside it; the
+            // cards the deck leaves out count as seen. Example: two in hand and one seen leaves
+            // 4 - 2 - 1 = 1.
             return 4 - inMyHand - seen;
         }
 
         /// <summary>未见过的牌池（不含自己手牌）</summary>
         public List<TCardInfoPdkF> GetUnknownPool(TCardInfoPdkF[] myHand)
         {
-            var exclude = new HashSet<byte>(_seenCardIds);
-            // Every card in the hand is excluded, whatever its GameState.
+            var exclude = new HashSet<byte>(_seenCardIds.Concat(NotDealt));
+            // Every card in the hand is excluded, whatever its GameState, and so is every card the
+            // deck leaves out.
             foreach (var c in myHand) exclude.Add(c.ID);
 
             var result = new List<TCardInfoPdkF>();
@@ -145,7 +148,7 @@ namespace PdkFriendServer.Logic
             return result;
         }
 
-        /// <summary>某个大小已经见过几张</summary>
+        /// <summary>某个大小已经见过几张（含牌堆里没有的）</summary>
         private int CountSeenByRank(int gameNum)
         {
             // Reverses the rank mapping used when building ids, so rank 14 looks up face value 1
@@ -160,7 +163,7 @@ namespace PdkFriendServer.Logic
             for (int suit = 1; suit <= 4; suit++)
             {
                 byte cardId = (byte)((suit - 1) * 13 + val);
-                if (_seenCardIds.Contains(cardId)) count++;
+                if (_seenCardIds.Contains(cardId) || NotDealt.Contains(cardId)) count++;
             }
             return count;
         }
@@ -244,9 +247,8 @@ namespace PdkFriendServer.Logic
 
         private bool HasHigherLianDuiEx(int startRank, int pairs, TCardInfoPdkF[] myHand)
         {
-            // The highest start here is 14 - pairs, one lower than for straights, so a run of
-            // pairs ending at the ace is never considered.
-            int maxStart = 14 - pairs;
+            // As for straights, the highest start is the one whose run ends at the ace.
+            int maxStart = 14 - pairs + 1;
             for (int s = startRank + 1; s <= maxStart; s++)
             {
                 bool canFormAll = true;
@@ -261,8 +263,8 @@ namespace PdkFriendServer.Logic
 
         private bool HasHigherPlaneEx(int startRank, int triples, TCardInfoPdkF[] myHand)
         {
-            // Same bound as for pairs: a plane ending at the ace is never considered.
-            int maxStart = 14 - triples;
+            // Same bound as for pairs: the last start is the plane ending at the ace.
+            int maxStart = 14 - triples + 1;
             for (int s = startRank + 1; s <= maxStart; s++)
             {
                 bool canFormAll = true;
@@ -478,6 +480,12 @@ namespace PdkFriendServer.Logic
                 case CardType1.Plane:
                 case CardType1.CountinuousPlaneWithTwo:
                     return HasHigherPlane(myNum, myCount / 3, myHand);
+                // With kickers, only the main rank's copies are compared.
+                case CardType1.ThreeWithTwo:
+                    return HasHigherUnseen(myNum, 3, myHand);
+                case CardType1.FourWithTwo:
+                case CardType1.FourWithThree:
+                    return HasHigherUnseen(myNum, 4, myHand);
                 default:
                     // Other types are compared on the main rank, needing as many copies of one
                     // rank as the whole play has cards.
@@ -521,7 +529,7 @@ namespace PdkFriendServer.Logic
 
         private bool HasHigherLianDui(int startRank, int pairs, TCardInfoPdkF[] myHand)
         {
-            int maxStart = 14 - pairs;
+            int maxStart = 14 - pairs + 1;
             for (int s = startRank + 1; s <= maxStart; s++)
             {
                 bool canFormAll = true;
@@ -537,7 +545,7 @@ namespace PdkFriendServer.Logic
 
         private bool HasHigherPlane(int startRank, int triples, TCardInfoPdkF[] myHand)
         {
-            int maxStart = 14 - triples;
+            int maxStart = 14 - triples + 1;
             for (int s = startRank + 1; s <= maxStart; s++)
             {
                 bool canFormAll = true;
@@ -561,7 +569,7 @@ namespace PdkFriendServer.Logic
             int prev = (myPos + 0) % 3;
             int next = (myPos + 1) % 3;
 
-            var pool = new HashSet<byte>(_seenCardIds);
+            var pool = new HashSet<byte>(_seenCardIds.Concat(NotDealt));
             foreach (var c in myHand) pool.Add(c.ID);
 
             var candidates = new List<TCardInfoPdkF>();
@@ -595,8 +603,8 @@ namespace PdkFriendServer.Logic
 
             foreach (var c in candidates)
             {
-                bool okPrev = SatisfiesConstraints(c, prev);
-                bool okNext = SatisfiesConstraints(c, next);
+                bool okPrev = SatisfiesConstraints(c, prev, prevHand);
+                bool okNext = SatisfiesConstraints(c, next, nextHand);
 
                 // When either opponent may take the card, a coin flip decides, so neither side is
                 // filled first.
@@ -648,19 +656,20 @@ namespace PdkFriendServer.Logic
                 _opponentConstraints[idx].RemoveAt(0);
         }
 
-        private bool SatisfiesConstraints(TCardInfoPdkF card, int oppIdx)
+        private bool SatisfiesConstraints(TCardInfoPdkF card, int oppIdx, List<TCardInfoPdkF> hand)
         {
             foreach (var c in _opponentConstraints[oppIdx])
             {
                 switch (c.Type)
                 {
                     case CardType1.Single:
-                        // An opponent who passed on a single or a pair of a rank is assumed to
-                        // hold no card above that rank. Other play types impose no limit here.
+                        // An opponent who passed on a single is assumed to hold no card above that
+                        // rank, and one who passed on a pair no pair above it. Other play types
+                        // impose no limit here.
                         if (card.GameNum > c.GameNum) return false;
                         break;
                     case CardType1.Double:
-                        if (card.GameNum > c.GameNum) return false;
+                        if (card.GameNum > c.GameNum && hand.Any(h => h.GameNum == card.GameNum)) return false;
                         break;
                 }
             }

@@ -47,9 +47,9 @@ public static class EndgameSolver
 
         if (opts.Count == 0) return null;
 
-        // Sampling is capped at 100 deals and at the number of distinct deals; a pool of 5 split
-        // into 4 gives 5 runs.
-        int simPerOpt = Math.Min(100, ComputeCombinations(pool.Count, need1 + need2));
+        // Sampling is capped at 100 deals and at the number of distinct deals; a pool of 5 dealt
+        // two to each opponent gives 10 * 3 = 30 runs.
+        int simPerOpt = Math.Min(100, ComputeCombinations(pool.Count, need1) * ComputeCombinations(pool.Count - need1, need2));
         var bestTip = opts[0];
         int bestWins = -1;
 
@@ -73,17 +73,19 @@ public static class EndgameSolver
                 int sMaxPos;
                 if (tip.Count == 0)
                 {
-                    // A copy keeps the simulation from sharing the view's object.
+                    // A copy keeps the simulation from sharing the view's object. Simulation seats
+                    // are relative: 0 the seat after mine, 1 the one after it, 2 this bot.
                     sMax = Clone(view.MaxPlayCard);
-                    sMaxPos = view.MaxPlayCard.Pos <= 0 ? me - 1 : view.MaxPlayCard.Pos - 1;
+                    sMaxPos = view.MaxPlayCard.Pos <= 0 ? 2 : (view.MaxPlayCard.Pos - me + 2) % 3;
                 }
                 else
                 {
-                    sMax = new PlayOutCardPdkF { GameNum = tip[0].GameNum, Type = GameMessage.CardType1.Ordinary };
-                    sMaxPos = me - 1;
+                    sMax = new PlayOutCardPdkF { GameNum = tip[0].GameNum, Type = IsmctsBot.InferType(tip), Ids = tip.Select(c => c.ID).ToArray() };
+                    sMaxPos = 2;
                 }
 
-                if (Simulate(sim1, sim2, new List<TCardInfoPdkF>(pool2), mod, sMax, sMaxPos, 0))
+                // The seat after mine acts first.
+                if (Simulate(sim1, sim2, new List<TCardInfoPdkF>(pool2), 0, sMax, sMaxPos, 0))
                     wins++;
             }
 
@@ -104,7 +106,7 @@ public static class EndgameSolver
             Pos = (byte)me,
             GameNum = bestTip[0].GameNum,
             Ids = bestTip.Select(c => c.ID).ToArray(),
-            Type = GameMessage.CardType1.PassCard
+            Type = IsmctsBot.InferType(bestTip)
         };
     }
 
@@ -146,7 +148,8 @@ public static class EndgameSolver
             var newMax = new PlayOutCardPdkF
             {
                 GameNum = tip[0].GameNum,
-                Type = GameMessage.CardType1.Ordinary
+                Type = IsmctsBot.InferType(tip),
+                Ids = tip.Select(c => c.ID).ToArray()
             };
 
             return Simulate(h1, h2, myHand, nextPlayer, newMax, current, depth + 1);

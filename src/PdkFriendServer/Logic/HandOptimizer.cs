@@ -220,8 +220,7 @@ public static class HandOptimizer
             result.Add(best);
             int beforeSum = remaining.Values.Sum();
             ApplyGroup(remaining, best);
-            // Plane, straight and pair-run tags carry no rank, so ApplyGroup removes nothing for
-            // them. The loop stops there and the rest is listed as singles.
+            // A tag that removes nothing stops the loop, and the rest is listed as singles.
             if (remaining.Values.Sum() == beforeSum) break;
         }
 
@@ -246,7 +245,7 @@ public static class HandOptimizer
         // Substring(2, 1).
         for (int len = Math.Min(triples.Count, 4); len >= 2; len--)
             for (int i = 0; i <= triples.Count - len; i++)
-                if (IsConsecutive(triples, i, len)) yield return $"飞机{len}组";
+                if (IsConsecutive(triples, i, len)) yield return $"飞机{len}组{GameNumToString(triples[i])}";
         // 三张
         foreach (var kv in counts.Where(c => c.Value >= 3).ToList()) yield return "三张" + GameNumToString(kv.Key);
         // 顺子
@@ -255,13 +254,13 @@ public static class HandOptimizer
                 for (int i = 0; i <= StraightRanks.Length - len; i++)
                 {
                     var ranks = StraightRanks.Skip(i).Take(len).ToList();
-                    if (ranks.All(r => counts.GetValueOrDefault(r, 0) >= 1)) yield return $"顺子{len}张";
+                    if (ranks.All(r => counts.GetValueOrDefault(r, 0) >= 1)) yield return $"顺子{len}张{GameNumToString(ranks[0])}";
                 }
         // 连对
         var pairs = counts.Where(c => c.Value >= 2).Select(c => c.Key).OrderBy(r => r).ToList();
         for (int len = Math.Min(pairs.Count, 6); len >= 3; len--)
             for (int i = 0; i <= pairs.Count - len; i++)
-                if (IsConsecutive(pairs, i, len)) yield return $"连对{len}对";
+                if (IsConsecutive(pairs, i, len)) yield return $"连对{len}对{GameNumToString(pairs[i])}";
         // 对子
         foreach (var kv in counts.Where(c => c.Value >= 2).ToList()) yield return "对子" + GameNumToString(kv.Key);
     }
@@ -338,7 +337,7 @@ public static class HandOptimizer
         if (group.StartsWith("三张")) return 3;
         if (group.StartsWith("顺子")) return int.Parse(group.Substring(2, group.IndexOf("张") - 2));
         // For example, "连对4对" gives 4 * 2 = 8.
-        if (group.StartsWith("连对")) return int.Parse(group.Substring(2, group.IndexOf("对") - 2)) * 2;
+        if (group.StartsWith("连对")) return int.Parse(group.Substring(2, group.IndexOf("对", 2) - 2)) * 2;
         if (group.StartsWith("对子")) return 2;
         return 1;
     }
@@ -348,6 +347,14 @@ public static class HandOptimizer
         if (group.StartsWith("炸弹") && group.Length > 2) { int gn = ParseGameNum(group.Substring(2)); if (counts.ContainsKey(gn)) counts[gn] -= Math.Min(4, counts[gn]); }
         else if (group.StartsWith("对子") && group.Length > 2) { int gn = ParseGameNum(group.Substring(2)); if (counts.ContainsKey(gn)) counts[gn] -= Math.Min(2, counts[gn]); }
         else if (group.StartsWith("三张") && group.Length > 2) { int gn = ParseGameNum(group.Substring(2)); if (counts.ContainsKey(gn)) counts[gn] -= Math.Min(3, counts[gn]); }
+        else if (group.StartsWith("飞机") || group.StartsWith("顺子") || group.StartsWith("连对"))
+        {
+            // A run's tag ends with its lowest rank; each of its ranks gives the same number of
+            // cards.
+            int each = group.StartsWith("飞机") ? 3 : group.StartsWith("连对") ? 2 : 1;
+            int start = ParseGameNum(group.Substring(group.IndexOfAny(new[] { '组', '张', '对' }, 2) + 1));
+            foreach (int r in StraightRanks.SkipWhile(r => r != start).Take(CardCount(group) / each)) counts[r] -= each;
+        }
         CleanupCounts(counts);
     }
     private static void CleanupCounts(Dictionary<int, int> counts) { foreach (int k in counts.Where(c => c.Value <= 0).Select(c => c.Key).ToList()) counts.Remove(k); }

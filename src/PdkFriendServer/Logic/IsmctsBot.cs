@@ -110,7 +110,7 @@ namespace PdkFriendServer.Logic
                         Pos = (byte)view.MyPos,
                         GameNum = endPlay.Value.GameNum,
                         Ids = endPlay.Value.Ids,
-                        Type = CardType1.AAA_NULL
+                        Type = endPlay.Value.Type
                     };
                 }
             }
@@ -130,7 +130,7 @@ namespace PdkFriendServer.Logic
                         Pos = (byte)view.MyPos,
                         GameNum = first.GameNum,
                         Ids = first.Ids,
-                        Type = CardType1.AAA_NULL
+                        Type = first.Type
                     };
                 }
             }
@@ -432,10 +432,8 @@ namespace PdkFriendServer.Logic
             simHands[p3 - 1] = new List<TCardInfoPdkF>();
 
             // 全牌组减去已知手牌
-            var deck = GetDeckCopy();
-            // Pool of every card not in my hand. It still holds cards already played; only the
-            // sampler's output and the remaining counts limit what opponents receive.
-            var unknownPool = deck.Where(c => !myHand.Any(h => h.ID == c.ID)).ToList();
+            // Pool of every dealt card neither in my hand nor already played.
+            var unknownPool = _tracker.GetUnknownPool(myHand);
 
             // 已知约束
             var sampledHands = _tracker.SampleOpponentHands(myHand, view, _rng);
@@ -514,7 +512,7 @@ namespace PdkFriendServer.Logic
                     last = new PlayOutCardPdkF
                     {
                         Pos = (byte)currentPlayer, GameNum = best[0].GameNum,
-                        Type = best.Count == 1 ? CardType1.AAA_Single : CardType1.AAA_Pair,
+                        Type = InferType(best),
                         Ids = best.Select(c => c.ID).ToArray()
                     };
                     passCount = 0;
@@ -524,10 +522,15 @@ namespace PdkFriendServer.Logic
                 else
                 {
                     passCount++;
-                    // After two passes in a row the current player leads a new round. passCount is
-                    // reset even if no lead tip exists, which avoids a pass loop.
+                    // After two passes in a row the player who made the last play leads a new
+                    // round; one whose hand is empty has won. passCount is reset even if no lead
+                    // tip exists, which avoids a pass loop.
                     if (passCount >= 2)
                     {
+                        currentPlayer = last.Pos;
+                        handA = simHands[currentPlayer - 1];
+                        if (handA.Count == 0)
+                            return currentPlayer == me;
                         var leadTips = GameFix.PaoDeKuaiF.PdkCardAlgorithm.GetTipCard(
                             new PlayOutCardPdkF { GameNum = 0 }, handA.ToArray(), null, false, false);
                         if (leadTips != null && leadTips.Count > 0)
@@ -668,7 +671,7 @@ namespace PdkFriendServer.Logic
         }
 
         // 从牌组推断牌型
-        private static CardType1 InferType(List<TCardInfoPdkF> cards)
+        internal static CardType1 InferType(List<TCardInfoPdkF> cards)
         {
             int c = cards.Count;
             if (c == 1) return CardType1.AAA_Single;
@@ -779,35 +782,6 @@ namespace PdkFriendServer.Logic
                 }
                 return best;
             }
-        }
-
-        private static readonly TCardInfoPdkF[] FullDeck = new TCardInfoPdkF[52];
-        static IsmctsBot()
-        {
-            int idx = 1;
-            foreach (int flower in new[] { 1, 2, 3, 4 })
-                for (int n = 1; n <= 13; n++)
-                {
-                    // IDs run 1..52 by suit then rank. Rank 1 is stored as 14 and rank 2 as 16, so
-                    // both sort above 13.
-                    FullDeck[idx - 1] = new TCardInfoPdkF
-                    {
-                        ID = (byte)idx, Flower = (byte)flower,
-                        GameNum = n == 1 ? (byte)14 : n == 2 ? (byte)16 : (byte)n,
-                        GameState = 1
-                    };
-                    idx++;
-                }
-        }
-
-        private static List<TCardInfoPdkF> GetDeckCopy()
-        {
-            // Fresh instances are built per call, so simulated hands are never built on FullDeck's
-            // entries.
-            return FullDeck.Where(c => c.ID > 0).Select(c => new TCardInfoPdkF
-            {
-                ID = c.ID, Flower = c.Flower, GameNum = c.GameNum, GameState = 1
-            }).ToList();
         }
 
         private void Shuffle<T>(List<T> l)

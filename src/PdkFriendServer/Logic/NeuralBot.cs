@@ -315,7 +315,7 @@ public class NeuralBot : IPdkBot
         Pos = (byte)pos,
         GameNum = cards[0].GameNum,
         Ids = cards.Select(c => c.ID).ToArray(),
-        Type = 0
+        Type = IsmctsBot.InferType(cards)
     };
 
     private static PlayOutCardPdkF Pass(PdkBotView v) => new()

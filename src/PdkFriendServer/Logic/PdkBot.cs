@@ -55,17 +55,14 @@ namespace PdkFriendServer.Logic
         }
 
         /// <summary>
-        /// GameNum comes from the first card. The type depends only on the card count, plus whether
-        /// four cards share a rank.
+        /// GameNum comes from the first card, the type from the shape of the cards.
         /// </summary>
         static PlayOutCardPdkF MakePlay(List<TCardInfoPdkF> cards, int pos) => new PlayOutCardPdkF
         {
             Pos = (byte)pos,
             GameNum = cards[0].GameNum,
             Ids = cards.Select(x => x.ID).ToArray(),
-            Type = cards.Count == 1 ? CardType1.OneCard
-                 : cards.Count == 2 ? CardType1.TwoCard
-                 : (cards.Count == 4 && cards.All(c => c.GameNum == cards[0].GameNum) ? CardType1.ZhaDan : CardType1.OneCard)
+            Type = IsmctsBot.InferType(cards)
         };
 
         static PlayOutCardPdkF Pass(PdkBotView view) => new PlayOutCardPdkF

@@ -12,26 +12,6 @@ public class SOIsmctsBot : IPdkBot
 {
     private readonly int _simBudget;
     private readonly Random _rng;
-    private static readonly TCardInfoPdkF[] FullDeck;
-
-    static SOIsmctsBot()
-    {
-        // Index 0 is left empty so that card IDs 1 to 52 index the array directly; the rank of an
-        // Ace is stored as 14 and a Two as 16, so a Two ranks above an Ace.
-        FullDeck = new TCardInfoPdkF[53];
-        int idx = 1;
-        foreach (int fl in new[] { 1, 2, 3, 4 })
-            for (int v = 1; v <= 13; v++)
-            {
-                FullDeck[idx] = new TCardInfoPdkF
-                {
-                    ID = (byte)idx, Flower = (byte)fl,
-                    GameNum = (byte)(v == 1 ? 14 : v == 2 ? 16 : v),
-                    GameState = 1
-                };
-                idx++;
-            }
-    }
     private readonly CardTracker _tracker = new();
 
     public SOIsmctsBot(int simBudget = 800)
@@ -83,7 +63,7 @@ public class SOIsmctsBot : IPdkBot
             if (locked != null)
             {
                 Console.WriteLine($"[SOv4 pos{view.MyPos}] LOCK {locked.Count}步");
-                return new PlayOutCardPdkF { Pos = (byte)view.MyPos, GameNum = locked[0].GameNum, Ids = locked[0].Ids, Type = CardType1.kCardTypeNull };
+                return new PlayOutCardPdkF { Pos = (byte)view.MyPos, GameNum = locked[0].GameNum, Ids = locked[0].Ids, Type = locked[0].Type };
             }
         }
 
@@ -102,11 +82,8 @@ public class SOIsmctsBot : IPdkBot
         int shenyuMy = view.ShenYuCard[myPos % 3];
         int shenyuNext = view.ShenYuCard[(myPos + 1) % 3];
 
-        var knownIds = new HashSet<byte>();
-        foreach (var c in myHand) knownIds.Add(c.ID);
-        // Every card not in my hand counts as unknown, played cards included; the tracker is not
-        // used here.
-        var unknown = FullDeck.Where(c => c.ID > 0 && !knownIds.Contains(c.ID)).ToList();
+        // The tracker's pool: every dealt card neither in my hand nor already played.
+        var unknown = _tracker.GetUnknownPool(myHand);
 
         // At most 200 deals are sampled and reused in rotation across all simulations, so every
         // candidate is scored against the same set of deals.
@@ -165,9 +142,7 @@ public class SOIsmctsBot : IPdkBot
         }
         else
         {
-            var known = new HashSet<byte>();
-            foreach (var c in myHand) known.Add(c.ID);
-            var unknown = FullDeck.Where(c => c.ID > 0 && !known.Contains(c.ID)).ToList();
+            var unknown = _tracker.GetUnknownPool(myHand);
             Shuffle(unknown, _rng);
             int shenyu1 = view.ShenYuCard[myPos % 3];
             o1 = unknown.Take(shenyu1).ToList();
@@ -179,18 +154,18 @@ public class SOIsmctsBot : IPdkBot
         if (myPlay != null && myPlay.Value.Type != CardType1.kCardTypeNull)
         {
             maxPlay = ClonePlay(myPlay.Value);
-            // After my own play the trick winner becomes seat 2, because myPos - 1 is 2 for the
-            // usual 1-based myPos of 3, and play continues from the next seat.
-            maxPlayer = myPos - 1;
-            current = myPos % 3;
+            // Simulation seats are relative (see SimLoop): after my own play I, seat 2, hold the
+            // trick, and play continues from the seat after mine, seat 0.
+            maxPlayer = 2;
+            current = 0;
         }
         else
         {
             maxPlay = ClonePlay(view.MaxPlayCard);
-            // maxPlay.Pos is 1-based; when no play is recorded, the lead falls back to this bot's
-            // own seat.
-            maxPlayer = maxPlay.Pos > 0 ? maxPlay.Pos - 1 : myPos - 1;
-            current = myPos % 3;
+            // maxPlay.Pos is 1-based and is turned into a relative seat; when no play is recorded,
+            // the lead falls back to this bot's own seat.
+            maxPlayer = maxPlay.Pos > 0 ? (maxPlay.Pos - myPos + 2) % 3 : 2;
+            current = 0;
         }
 
         return SimLoop(my, o1, o2, current, maxPlay, maxPlayer, 0);
