@@ -76,50 +76,30 @@ namespace GameFix.PaoDeKuaiF
                     }
                     if (cardList != null)
                     {
-                        cardList.Sort((x, y) =>
-                        {
-                            var temp = x[0];
-                            return temp.GameNum.CompareTo(y[0].GameNum);
-                        });
+                        cardList.Sort((x, y) => x[0].GameNum.CompareTo(y[0].GameNum));
                     }
                     break;
                 case CardType.SAN_DAI_ER:
                     cardList = PokerLogic.GetCountCard<TCardInfoPdkF>(outCard, shoupai, 3);
 
                     if (cardList != null)
-                        cardList.Sort((x, y) =>
-                        {
-                            var temp = x[0];
-                            return temp.GameNum.CompareTo(y[0].GameNum);
-                        });
+                        cardList.Sort((x, y) => x[0].GameNum.CompareTo(y[0].GameNum));
 
                     break;
                 case CardType.SHUN_ZI:
                     cardList = PokerLogic.GetShunZi<TCardInfoPdkF>(outCard, shoupai);
                     if (cardList != null)
-                        cardList.Sort((x, y) =>
-                        {
-                            var temp = x[0];
-                            return temp.GameNum.CompareTo(y[0].GameNum);
-                        });
+                        cardList.Sort((x, y) => x[0].GameNum.CompareTo(y[0].GameNum));
                     break;
                 case CardType.LIANDUI:
                     cardList = PokerLogic.GetLianCount<TCardInfoPdkF>(outCard, shoupai, 2);
                     if (cardList != null)
-                        cardList.Sort((x, y) =>
-                        {
-                            var temp = x[0];
-                            return temp.GameNum.CompareTo(y[0].GameNum);
-                        });
+                        cardList.Sort((x, y) => x[0].GameNum.CompareTo(y[0].GameNum));
                     break;
                 case CardType.FEIJI:
                     cardList = PokerLogic.GetLianCount<TCardInfoPdkF>(outCard, shoupai, 3, maxShouPai);
                     if (cardList != null)
-                        cardList.Sort((x, y) =>
-                        {
-                            var temp = x[0];
-                            return temp.GameNum.CompareTo(y[0].GameNum);
-                        });
+                        cardList.Sort((x, y) => x[0].GameNum.CompareTo(y[0].GameNum));
                     break;
                 case CardType.ZHADAN:
                     List<TCardInfoPdkF> zhandanTemp = null;
@@ -158,11 +138,11 @@ namespace GameFix.PaoDeKuaiF
             if (aaaIsZhaDan)
             {
                 //检查3A当炸弹
-                List<TCardInfoPdkF> ziTai = GetAAAZhaDan(shoupai);
+                List<TCardInfoPdkF> aaaZhaDan = GetAAAZhaDan(shoupai);
                 // All aces in hand are added; with four aces the list holds four cards.
-                if (ziTai != null && ziTai.Count >= 3)
+                if (aaaZhaDan != null && aaaZhaDan.Count >= 3)
                 {
-                    cardList.Add(ziTai);
+                    cardList.Add(aaaZhaDan);
                 }
             }
             if (outCard.Type != CardType.ZHADAN)
@@ -214,10 +194,10 @@ namespace GameFix.PaoDeKuaiF
                 case CardType.DAN_ZHANG:
                     // Any higher single qualifies; unlike GetTipCardByBtn there is no fallback
                     // search and no sorting, so the order follows the hand array.
-                    IEnumerable<TCardInfoPdkF> ddd = shoupai.Where(x => x.GameNum > outCard.GameNum);
-                    if (ddd.Count() > 0)
+                    IEnumerable<TCardInfoPdkF> higherCards = shoupai.Where(x => x.GameNum > outCard.GameNum);
+                    if (higherCards.Count() > 0)
                     {
-                        foreach (var item in ddd)
+                        foreach (var item in higherCards)
                         {
                             var temp = new List<TCardInfoPdkF>();
                             temp.Add(item);
@@ -242,8 +222,8 @@ namespace GameFix.PaoDeKuaiF
                     break;
                 case CardType.ZHADAN:
                     // Each bomb above the one on the table is its own entry.
-                    PokerLogic.GetPlayZhaDans<TCardInfoPdkF>(shoupai, out var ziTaiTemp);
-                    cardList.AddRange(ziTaiTemp.Where(x => x[0].GameNum > outCard.GameNum));
+                    PokerLogic.GetPlayZhaDans<TCardInfoPdkF>(shoupai, out var higherZhaDans);
+                    cardList.AddRange(higherZhaDans.Where(x => x[0].GameNum > outCard.GameNum));
                     break;
                 default: break;
             }
@@ -259,10 +239,10 @@ namespace GameFix.PaoDeKuaiF
             if (aaaIsZhaDan)
             {
                 //检查3A当炸弹
-                List<TCardInfoPdkF> ziTai = GetAAAZhaDan(shoupai);
-                if (ziTai != null && ziTai.Count >= 3)
+                List<TCardInfoPdkF> aaaZhaDan = GetAAAZhaDan(shoupai);
+                if (aaaZhaDan != null && aaaZhaDan.Count >= 3)
                 {
-                    cardList.Add(ziTai);
+                    cardList.Add(aaaZhaDan);
                 }
             }
             if (outCard.Type != CardType.ZHADAN)
@@ -357,10 +337,10 @@ namespace GameFix.PaoDeKuaiF
             // 检查3A当炸弹
             if (aaaIsZhaDan)
             {
-                List<TCardInfoPdkF> ziTai = GetAAAZhaDan(shouPai);
+                List<TCardInfoPdkF> aaaZhaDan = GetAAAZhaDan(shouPai);
                 // Three aces beat any non-bomb play, and any bomb when the earlier loop found none
                 // bigger.
-                if (ziTai != null && ziTai.Count >= 3)
+                if (aaaZhaDan != null && aaaZhaDan.Count >= 3)
                 {
                     return true;
                 }
@@ -389,16 +369,16 @@ namespace GameFix.PaoDeKuaiF
             // Computed before the sort below; the sort replaces selectCards through ref, and
             // Except runs lazily against whatever array the captured variable holds when Count()
             // runs.
-            IEnumerable<TCardInfoPdkF> ids = shouPai.Except(selectCards);
+            IEnumerable<TCardInfoPdkF> restCards = shouPai.Except(selectCards);
             PokerLogic.SortCardByGameNum<TCardInfoPdkF>(ref selectCards);
             //检查牌是否不够
-            bool paiBuGou = ids.Count() <= 0;
-            byte sigle = 0;
+            bool paiBuGou = restCards.Count() <= 0;
+            byte gameNum = 0;
             //单牌
             if (selectCards.Length == 1)
             {
                 paycard.Ids = new byte[] { selectCards[0].ID };
-                paycard.GameNum = (byte)selectCards[0].GameNum;
+                paycard.GameNum = selectCards[0].GameNum;
                 paycard.Type = CardType.DAN_ZHANG;
             }
             //两张牌
@@ -408,7 +388,7 @@ namespace GameFix.PaoDeKuaiF
                 if (PokerLogic.IsDuiZi<TCardInfoPdkF>(selectCards))
                 {
                     paycard.Ids = selectCards.Select(x => x.ID).ToArray();
-                    paycard.GameNum = (byte)selectCards[0].GameNum;
+                    paycard.GameNum = selectCards[0].GameNum;
                     paycard.Type = CardType.DUI_ZI;
                 }
                 else
@@ -421,7 +401,7 @@ namespace GameFix.PaoDeKuaiF
                 if (wangfa.AAAIsZhaDan && Is3A(selectCards))
                 {
                     paycard.Ids = selectCards.Select(x => x.ID).ToArray();
-                    paycard.GameNum = (byte)selectCards[0].GameNum;
+                    paycard.GameNum = selectCards[0].GameNum;
                     paycard.Type = CardType.ZHADAN;
                 }
                 else
@@ -432,7 +412,7 @@ namespace GameFix.PaoDeKuaiF
                     // hand; otherwise the play is rejected.
                     if (isSanZhang && paiBuGou)
                     {
-                        paycard.GameNum = (byte)selectCards[0].GameNum;
+                        paycard.GameNum = selectCards[0].GameNum;
                         paycard.Type = CardType.SAN_DAI_ER;
                         paycard.Ids = selectCards.Select(x => x.ID).ToArray();
                     }
@@ -447,47 +427,47 @@ namespace GameFix.PaoDeKuaiF
                 //是否炸弹
                 if (IsZhaDan(selectCards))
                 {
-                    paycard.GameNum = (byte)selectCards[0].GameNum;
+                    paycard.GameNum = selectCards[0].GameNum;
                     paycard.Type = CardType.ZHADAN;
                     paycard.Ids = selectCards.Select(x => x.ID).ToArray();
                     return true;
                 }
-                else if (wangfa.SiDai2 && IsSiDai2(selectCards, !paiBuGou, out sigle))
+                else if (wangfa.SiDai2 && IsSiDai2(selectCards, !paiBuGou, out gameNum))
                 {
                     // GameNum comes from the bomb inside the selection, not from the lowest card.
                     // With 5,5,9,9,9,9 the sorted first card is 5 while the play ranks as 9.
-                    paycard.GameNum = (byte)sigle;
+                    paycard.GameNum = gameNum;
                     paycard.Type = CardType.SIDAI_2;
                     paycard.Ids = selectCards.Select(x => x.ID).ToArray();
                 }
-                else if (wangfa.SiDai3 && IsSiDai3(selectCards, !paiBuGou, out sigle))
+                else if (wangfa.SiDai3 && IsSiDai3(selectCards, !paiBuGou, out gameNum))
                 {
-                    paycard.GameNum = (byte)sigle;
+                    paycard.GameNum = gameNum;
                     paycard.Type = CardType.SIDAI_3;
                     paycard.Ids = selectCards.Select(x => x.ID).ToArray();
                 }
                 else if (PokerLogic.IsShunzi<TCardInfoPdkF>(selectCards))
                 { //如果是顺子
-                    paycard.GameNum = (byte)selectCards[0].GameNum;
+                    paycard.GameNum = selectCards[0].GameNum;
                     paycard.Type = CardType.SHUN_ZI;
                     paycard.Ids = selectCards.Select(x => x.ID).ToArray();
                 }
                 else if (PokerLogic.IsLianDui<TCardInfoPdkF>(selectCards))
                 { //如果是连对
-                    paycard.GameNum = (byte)selectCards[0].GameNum;
+                    paycard.GameNum = selectCards[0].GameNum;
                     paycard.Type = CardType.LIANDUI;
                     paycard.Ids = selectCards.Select(x => x.ID).ToArray();
                 }
-                else if (PokerLogic.IsSanDaiEr<TCardInfoPdkF>(selectCards, paiBuGou,ref sigle))
+                else if (PokerLogic.IsSanDaiEr<TCardInfoPdkF>(selectCards, paiBuGou,ref gameNum))
                 { //如果是三带二
                     // Ranked by the triple, not by the attached cards, so 3,3,8,8,8 ranks as 8.
-                    paycard.GameNum = (byte)sigle;
+                    paycard.GameNum = gameNum;
                     paycard.Type = CardType.SAN_DAI_ER;
                     paycard.Ids = selectCards.Select(x => x.ID).ToArray();
                 }
-                else if (PokerLogic.IsFeiJi<TCardInfoPdkF>(selectCards, paiBuGou, true,ref sigle))
+                else if (PokerLogic.IsFeiJi<TCardInfoPdkF>(selectCards, paiBuGou, true,ref gameNum))
                 { //如果是飞机
-                    paycard.GameNum = (byte)sigle;
+                    paycard.GameNum = gameNum;
                     paycard.Type = CardType.FEIJI;
                     paycard.Ids = selectCards.Select(x => x.ID).ToArray();
                 }
@@ -556,12 +536,12 @@ namespace GameFix.PaoDeKuaiF
             if (selectCards == null || selectCards.Length < 5 || selectCards.Length > 7) return false;
             // isPaiBuGou is true while cards remain in hand; the full count of 7 is then required.
             if (isPaiBuGou && selectCards.Length != 7) return false;
-            List<TCardInfoPdkF> ziTai1 = null;
-            bool isOK = PokerLogic.GetPlayZhaDan<TCardInfoPdkF>(selectCards, ref ziTai1);
+            List<TCardInfoPdkF> zhaDanCards = null;
+            bool isOK = PokerLogic.GetPlayZhaDan<TCardInfoPdkF>(selectCards, ref zhaDanCards);
             if (!isOK) return isOK;
-            // ziTai1 holds the bomb cards found inside the selection, and its first card gives the
+            // zhaDanCards holds the bomb cards found inside the selection, and its first card gives the
             // rank of the whole play.
-            gameNum = ziTai1[0].GameNum;
+            gameNum = zhaDanCards[0].GameNum;
             return true;
         }
 
@@ -576,10 +556,10 @@ namespace GameFix.PaoDeKuaiF
             gameNum = 0;
             if (selectCards == null || selectCards.Length < 5 || selectCards.Length > 6) return false;
             if (isPaiBuGou && selectCards.Length != 6) return false;
-            List<TCardInfoPdkF> ziTai1 = null;
-            bool isOK = PokerLogic.GetPlayZhaDan<TCardInfoPdkF>(selectCards, ref ziTai1);
+            List<TCardInfoPdkF> zhaDanCards = null;
+            bool isOK = PokerLogic.GetPlayZhaDan<TCardInfoPdkF>(selectCards, ref zhaDanCards);
             if (!isOK) return isOK;
-            gameNum = ziTai1[0].GameNum;
+            gameNum = zhaDanCards[0].GameNum;
             return true;
         }
 
@@ -594,26 +574,26 @@ namespace GameFix.PaoDeKuaiF
             // helper runs.
             if (selectCards == null || selectCards.Length < 4) return false;
             //牌值检查
-            int s = 0;
+            int num = 0;
             foreach (var item in selectCards)
             {
-                if (s == 0)
+                if (num == 0)
                 {
-                    s = item.GameNum;
+                    num = item.GameNum;
                 }
-                else if (s != item.GameNum)
+                else if (num != item.GameNum)
                 {
                     return false;
                 }
             }
-            List<TCardInfoPdkF> ziTai1 = null;
-            bool isOK = PokerLogic.GetPlayZhaDan<TCardInfoPdkF>(selectCards, ref ziTai1);
+            List<TCardInfoPdkF> zhaDanCards = null;
+            bool isOK = PokerLogic.GetPlayZhaDan<TCardInfoPdkF>(selectCards, ref zhaDanCards);
             if (!isOK) return isOK;
             // With the count check on, every selected card must belong to the bomb the helper
             // found.
             if (isCheckPaiCount)
             {
-                return selectCards.Length == ziTai1.Count;
+                return selectCards.Length == zhaDanCards.Count;
             }
             return true;
         }
@@ -630,19 +610,19 @@ namespace GameFix.PaoDeKuaiF
             if (selectCards == null || selectCards.Length < 3) return false;
             // Fewer than 4 cards can only hold a bomb when three aces count.
             if (!aaaIsBomb && selectCards.Length < 4) return false;
-            Dictionary<int, int> keyValuePairs = new Dictionary<int, int>();
+            Dictionary<int, int> numCounts = new Dictionary<int, int>();
             for (int i = 0; i < selectCards.Length; i++)
             {
-                if (keyValuePairs.ContainsKey(selectCards[i].GameNum))
+                if (numCounts.ContainsKey(selectCards[i].GameNum))
                 {
-                    keyValuePairs[selectCards[i].GameNum]++;
+                    numCounts[selectCards[i].GameNum]++;
                 }
                 else
                 {
-                    keyValuePairs[selectCards[i].GameNum] = 1;
+                    numCounts[selectCards[i].GameNum] = 1;
                 }
             }
-            foreach (var item in keyValuePairs)
+            foreach (var item in numCounts)
             {
                 // Exactly three aces count when the rule is on; four or more of any value, aces
                 // included, always count.
