@@ -20,9 +20,9 @@ namespace PdkFriendServer.Logic
 {
     public class PdkGameMain
     {
-        public GameMessage.PaoDeKuaiF.PdkGamePack GamePack;
-        public GameFix.PaoDeKuaiF.LogicMemory logicMemory;
-        public GameFix.PaoDeKuaiF.PdkRule Rule;
+        public PdkGamePack GamePack;
+        public LogicMemory logicMemory;
+        public PdkRule Rule;
         public PdkGameDo DeskGameDo = null;
 
         /// <summary>每个座位的 Bot 类型（"NEURAL" 或其他）</summary>
@@ -94,16 +94,13 @@ namespace PdkFriendServer.Logic
 
         public void GameStart()
         {
-            byte g_WarCount = 0;
-            byte g_ShangYou = 0;
             // DeskInt(8) is read as the game count within the series. Zero marks a fresh series,
             // so the bomb budget resets and the first player comes from the Flower-1 card, not
             // from the last winner.
-            byte DeskInt8 = (byte)(DeskGameDo?.GetDeskInt(8) ?? 0);
-            g_WarCount = DeskInt8;
+            byte warCount = (byte)(DeskGameDo?.GetDeskInt(8) ?? 0);
             // OverPos and PlayTuoGauan are saved before GamePack is replaced, because the new pack
             // clears them.
-            g_ShangYou = GamePack.Info.OverPos;
+            byte shangYou = GamePack.Info.OverPos;
             var playertuoguan = GamePack.Info.PlayTuoGauan;
             GamePack = new PdkGamePack();
             if (DeskGameDo != null)
@@ -123,15 +120,15 @@ namespace PdkFriendServer.Logic
             // LoadInit clears logicMemory first, so WarCount and ShangYou are written back
             // afterward. BombCount is cleared only when WarCount is 0.
             LoadInit();
-            if (g_WarCount == 0)
+            if (warCount == 0)
             {
                 logicMemory.BombCount = 0;
             }
 
-            logicMemory.WarCount = g_WarCount;
-            logicMemory.ShangYou = g_ShangYou;
+            logicMemory.WarCount = warCount;
+            logicMemory.ShangYou = shangYou;
             // Deposit flags carry over only within a series. On the first game they start fresh.
-            if (g_WarCount != 0)
+            if (warCount != 0)
             {
                 GamePack.Info.PlayTuoGauan = playertuoguan;
             }
@@ -179,14 +176,13 @@ namespace PdkFriendServer.Logic
                     {
                         var cards = GamePack.CardPack.Cards[GamePack.Info.WhoPlay - 1].CardInfos.Where(x => x.GameState == 1).ToArray();
                         //出下所有的牌
-                        bool rb = PdkCardAlgorithm.GetOutCard(cards, cards, Rule, out var outCard);
+                        bool isValid = PdkCardAlgorithm.GetOutCard(cards, cards, Rule, out var outCard);
                         bool isbomb = PdkCardAlgorithm.IsHaveBomb(cards, Rule.AAAIsZhaDan);
-                        if (rb && outCard.Ids.Length == cards.Length && outCard.Type != CardType1.SidaiErdui && outCard.Type != CardType1.SidaiSandui && !isbomb)
+                        if (isValid && outCard.Ids.Length == cards.Length && outCard.Type != CardType1.SidaiErdui && outCard.Type != CardType1.SidaiSandui && !isbomb)
                         {
                             outCard.Pos = GamePack.Info.WhoPlay;
                             GamePack.Info.ActivePlayCard = outCard;
                             Log($"最后一张牌，就自动帮玩家出牌 who:{GamePack.Info.WhoPlay}先出 ,托管出的牌：{outCard}", DebugLevel.Info);
-                            GamePack.Info.ActivePlayCard = outCard;
                             Debug.Info("最后一手GameDo");
                             GameDo();
                         }
@@ -212,7 +208,7 @@ namespace PdkFriendServer.Logic
 
         public void GameFaPai()
         {
-            byte g_BombCount = 0;
+            byte bombCount = 0;
             // Redeals up to 20 times until the bombs dealt this hand plus the running
             // logicMemory.BombCount total no more than 1. If all 20 tries fail, the last deal
             // stands and BombCount is not increased.
@@ -220,30 +216,24 @@ namespace PdkFriendServer.Logic
             {
                 if (i > 0)
                 {
-                    Log($"发牌i:{i} bnum:{g_BombCount} lc:{logicMemory.BombCount}", DebugLevel.Important);
+                    Log($"发牌i:{i} bnum:{bombCount} lc:{logicMemory.BombCount}", DebugLevel.Important);
                 }
 
                 InitCard();
-                g_BombCount = 0;
-                bool rb = false;
+                bombCount = 0;
                 for (int ni = 0; ni < GamePack.Info.PlayNum; ni++)
                 {
                     byte num = CalcPlayBombRule(ni);
                     Log($"玩家:{ni},bombCount:{num}", DebugLevel.Info);
                     if (num > 0)
                     {
-                        g_BombCount += num;
+                        bombCount += num;
                     }
                 }
 
-                if (logicMemory.BombCount + g_BombCount <= 1)
+                if (logicMemory.BombCount + bombCount <= 1)
                 {
-                    rb = true;
-                    logicMemory.BombCount += g_BombCount;
-                }
-
-                if (rb)
-                {
+                    logicMemory.BombCount += bombCount;
                     break;
                 }
             }
@@ -281,7 +271,7 @@ namespace PdkFriendServer.Logic
         {
             int baoNum = 0;
             byte[] baoIndexs = new byte[GamePack.Info.PlayNum];
-            bool fist = false;
+            bool firstPlayerBao = false;
             // If the first player bid 1, they take the bid and play starts at once, without
             // waiting for the other seats.
             if (GamePack.Info.BaoZhuang[GamePack.Info.FistPlay - 1] == 1)
@@ -307,9 +297,9 @@ namespace PdkFriendServer.Logic
                     else if (GamePack.Info.BaoZhuang[i] == 1)
                     {
                         baoIndexs[baoNum] = (byte)(i + 1);
-                        if (!fist && baoIndexs[baoNum] == GamePack.Info.FistPlay)
+                        if (!firstPlayerBao && baoIndexs[baoNum] == GamePack.Info.FistPlay)
                         {
-                            fist = true;
+                            firstPlayerBao = true;
                         }
 
                         baoNum++;
@@ -330,7 +320,7 @@ namespace PdkFriendServer.Logic
                 {
                     // When several seats bid, the first player wins if among them. Otherwise the
                     // nearest bidder after the first player in seat order wins.
-                    if (fist)
+                    if (firstPlayerBao)
                     {
                         GamePack.Info.WhoPlay = GamePack.Info.FistPlay;
                     }
@@ -339,18 +329,18 @@ namespace PdkFriendServer.Logic
                         byte nextPos = GetNextPos(GamePack.Info.FistPlay);
                         for (int i = 0; i < baoIndexs.Length; i++)
                         {
-                            bool bfind = false;
+                            bool found = false;
                             for (byte j = 0; j < baoIndexs.Length; j++)
                             {
                                 if (baoIndexs[j] == nextPos)
                                 {
                                     GamePack.Info.WhoPlay = baoIndexs[j];
-                                    bfind = true;
+                                    found = true;
                                     break;
                                 }
                             }
 
-                            if (bfind)
+                            if (found)
                             {
                                 break;
                             }
@@ -378,7 +368,7 @@ namespace PdkFriendServer.Logic
             Log("进入打牌流程,玩家出牌内容是：" + GamePack.Info.ActivePlayCard.ToString(), DebugLevel.Info);
             byte outpos = 0;
             // Type 0 means no play was recorded, so only the turn moves on.
-            if (GamePack.Info.ActivePlayCard.Type != 0)
+            if (GamePack.Info.ActivePlayCard.Type != CardType1.Pass)
             {
                 outpos = GamePack.Info.ActivePlayCard.Pos;
                 SetCardToOut(GamePack.Info.ActivePlayCard.Pos, GamePack.Info.ActivePlayCard.Ids);
@@ -420,7 +410,7 @@ namespace PdkFriendServer.Logic
                     //一轮结束，最先出牌的人可以继续出
                     GamePack.Info.MaxPlayCard.Pos = 0; //开始新的回合
                     GamePack.Info.MaxPlayCard.GameNum = 0; //开始新的回合
-                    GamePack.Info.MaxPlayCard.Type = 0; //开始新的回合
+                    GamePack.Info.MaxPlayCard.Type = CardType1.Pass; //开始新的回合
                     GamePack.Info.MaxPlayCard.Ids = null; //开始新的回合
                 }
 
@@ -448,8 +438,8 @@ namespace PdkFriendServer.Logic
 
             if (GamePack.Info.BaoPos > 0)
             {
-                bool rb = GamePack.Info.BaoPos == GamePack.Info.OverPos;
-                Log($"baowin:{rb}", DebugLevel.Info);
+                bool baoWin = GamePack.Info.BaoPos == GamePack.Info.OverPos;
+                Log($"baowin:{baoWin}", DebugLevel.Info);
                 //包庄统计
                 for (int i = 0; i < GamePack.Info.PlayNum; i++)
                 {
@@ -462,7 +452,7 @@ namespace PdkFriendServer.Logic
                     // the bidder holds the GameNum-10 Flower-2 card. The sign depends on whether
                     // the bidder won.
                     int num = GamePack.Info.HongTaoShiPos == (i + 1) || GamePack.Info.HongTaoShiPos == GamePack.Info.BaoPos ? 4 : 2;
-                    GamePack.Info.Score[i] += rb ? 0 - baoVal * num : baoVal * num;
+                    GamePack.Info.Score[i] += baoWin ? 0 - baoVal * num : baoVal * num;
                 }
             }
             else
@@ -589,15 +579,15 @@ namespace PdkFriendServer.Logic
             {
                 // Local mode writes the latest pack to gamepack.txt plus a timestamped copy, then
                 // blocks for console or bot input.
-                string s = GameData.JsonPack.GetJson(GamePack);
+                string json = JsonPack.GetJson(GamePack);
                 string dir = "./gamepack";
                 if (!Directory.Exists(dir))
                     Directory.CreateDirectory(dir);
-                File.WriteAllText(Path.Combine(dir, "gamepack.txt"), s);
+                File.WriteAllText(Path.Combine(dir, "gamepack.txt"), json);
                 string fname = $"gamepack{DateTime.Now:yyyy-MM-dd-HH-mm-ss-fff}.txt";
                 string fp = Path.Combine(dir, fname);
                 Log("保存文件：" + fp,DebugLevel.Info);
-                File.WriteAllText(fp,s);
+                File.WriteAllText(fp, json);
                 WaitWanJiaShuRu();
             }
             else
@@ -629,15 +619,9 @@ namespace PdkFriendServer.Logic
                 if(client!=null)
                     GamePack.Info.PlayTuoGauan[i] = (byte)(client.isDePosit ? 1 : 0);
 
-                bool rb = false;
-                if (GamePack.Info.GameZT == 3)
-                {
-                    rb = GamePack.Info.BaoZhuang[i] == 0;
-                }
-
                 // During bidding every seat yet to answer is waited on. In play only the current
                 // seat is.
-                SetWaitOperation(i, GamePack.Info.GameZT == 3 ? rb : (i + 1) == GamePack.Info.WhoPlay);
+                SetWaitOperation(i, GamePack.Info.GameZT == 3 ? GamePack.Info.BaoZhuang[i] == 0 : (i + 1) == GamePack.Info.WhoPlay);
             }
         }
 
@@ -753,25 +737,24 @@ namespace PdkFriendServer.Logic
                             }
 
                             Log(input, DebugLevel.Info);
-                            var ss = input.Split(',');
-                            if (ss.Length < 2)
+                            var parts = input.Split(',');
+                            if (parts.Length < 2)
                             {
                                 continue;
                             }
 
-                            byte wan, baozhuang2;
-                            byte.TryParse(ss[0], out wan);
-                            byte.TryParse(ss[1], out baozhuang2);
+                            byte.TryParse(parts[0], out byte seat);
+                            byte.TryParse(parts[1], out byte answer);
                             // A seat that does not parse (0) or is past the table is asked again.
-                            if (wan < 1 || wan > GamePack.Info.PlayNum)
+                            if (seat < 1 || seat > GamePack.Info.PlayNum)
                             {
                                 Log("检测不合格，输入非法值", DebugLevel.Info);
                                 continue;
                             }
                             // The seat typed in becomes WhoPlay before checking, because CheckPack
                             // compares it.
-                            GamePack.Info.WhoPlay = wan;  // 维护不变式：active seat == WhoPlay
-                            GamePack.Info.BaoZhuang[wan - 1] = baozhuang2;
+                            GamePack.Info.WhoPlay = seat;  // 维护不变式：active seat == WhoPlay
+                            GamePack.Info.BaoZhuang[seat - 1] = answer;
                             if (CheckPack(GamePack.Info))
                             {
                                 break;
@@ -818,16 +801,16 @@ namespace PdkFriendServer.Logic
                                 continue;
                             }
 
-                            var ss = input.Split(',');
-                            if (ss.Length == 0)
+                            var parts = input.Split(',');
+                            if (parts.Length == 0)
                             {
                                 continue;
                             }
 
                             Log(input, DebugLevel.Info);
-                            var li = GamePack.CardPack.Cards[i - 1].CardInfos.Where(x => ss.Any(s => s == x.ID.ToString())).ToArray();
+                            var cards = GamePack.CardPack.Cards[i - 1].CardInfos.Where(x => parts.Any(s => s == x.ID.ToString())).ToArray();
                             // Input that matches no card in hand is treated as a pass.
-                            if (li == null || li.Length == 0)
+                            if (cards == null || cards.Length == 0)
                             {
                                 var act = new PlayOutCardPdkF()
                                 {
@@ -841,7 +824,7 @@ namespace PdkFriendServer.Logic
                                 }
                                 Log("检测不合格，输入非法值", DebugLevel.Info);
                             }
-                            else if (PdkCardAlgorithm.GetOutCard(li,
+                            else if (PdkCardAlgorithm.GetOutCard(cards,
                                          GamePack.CardPack.Cards[i - 1].CardInfos.Where(x => x.GameState == 1).ToArray(), Rule, out var outcard))
                             {
                                 outcard.Pos = (byte)i;
@@ -862,10 +845,6 @@ namespace PdkFriendServer.Logic
             }
         }
 
-        private void textxxxx()
-        {
-
-        }
         #endregion
         #region 本地测试,模拟客户端
 
@@ -876,14 +855,14 @@ namespace PdkFriendServer.Logic
                 File.Delete("output.txt");
             }
 
-            string path2 = "./test";
-            if (!Directory.Exists(path2))
+            string testDir = "./test";
+            if (!Directory.Exists(testDir))
             {
-                Directory.CreateDirectory(path2);
+                Directory.CreateDirectory(testDir);
             }
             else
             {
-                foreach (var item in Directory.GetFiles(path2))
+                foreach (var item in Directory.GetFiles(testDir))
                 {
                     File.Delete(item);
                 }
@@ -935,7 +914,7 @@ namespace PdkFriendServer.Logic
             writer.WriteLine(message);
         }
 
-        public void Log(string msg, DebugLevel leve = DebugLevel.Info)
+        public void Log(string msg, DebugLevel level = DebugLevel.Info)
         {
 
             if (DeskGameDo == null)
@@ -950,7 +929,7 @@ namespace PdkFriendServer.Logic
             }
             else
             {
-                switch (leve)
+                switch (level)
                 {
                     case DebugLevel.Info:
                         Debug.Info(msg);
@@ -981,87 +960,87 @@ namespace PdkFriendServer.Logic
         public void InitCard()
         {
             byte cardnum = 0;
-            int num = 3;
-            int num2 = 1;
-            int num3 = 3;
-            TCardInfoPdkF[] array = null;
+            int twosLeftOut = 3;
+            int acesLeftOut = 1;
+            int kingsLeftOut = 3;
+            TCardInfoPdkF[] deck = null;
             if (Rule.JingDianWanFa || Rule.GuanPai)
             {
                 cardnum = 16;
-                num3 = 0;
-                array = new TCardInfoPdkF[48];
+                kingsLeftOut = 0;
+                deck = new TCardInfoPdkF[48];
             }
 
             if (Rule.Zhang15)
             {
-                num2 = 3;
-                num3 = 1;
+                acesLeftOut = 3;
+                kingsLeftOut = 1;
                 cardnum = 15;
-                array = new TCardInfoPdkF[45];
+                deck = new TCardInfoPdkF[45];
             }
 
-            int num4 = 0;
-            for (byte i = 1; i <= 52; i = (byte)(i + 1))
+            int dealt = 0;
+            for (byte i = 1; i <= 52; i++)
             {
-                PukeTool.ConvertCard((int)i, out var flower, out var num5);
-                // Strips cards from the 52-card range before dealing. Up to num Num-2 cards, num2
-                // Num-1 cards and num3 Num-13 cards are removed, and Flower 1 is always kept.
+                PukeTool.ConvertCard(i, out var flower, out var num);
+                // Strips cards from the 52-card range before dealing. Up to twosLeftOut Num-2 cards,
+                // acesLeftOut Num-1 cards and kingsLeftOut Num-13 cards are removed, and Flower 1 is always kept.
                 // Under JingDianWanFa/GuanPai that drops 3 twos and 1 Num-1 card, leaving 48.
                 // Under Zhang15 it drops 3 twos, 3 Num-1 cards and 1 Num-13 card, leaving 45.
-                if (num > 0 && num5 == 2 && flower != 1)
+                if (twosLeftOut > 0 && num == 2 && flower != 1)
                 {
-                    num--;
+                    twosLeftOut--;
                 }
-                else if (num2 > 0 && num5 == 1 && flower != 1)
+                else if (acesLeftOut > 0 && num == 1 && flower != 1)
                 {
-                    num2--;
+                    acesLeftOut--;
                 }
-                else if (num3 > 0 && num5 == 13 && flower != 1)
+                else if (kingsLeftOut > 0 && num == 13 && flower != 1)
                 {
-                    num3--;
+                    kingsLeftOut--;
                 }
                 else
                 {
-                    // array is sized only by JingDianWanFa, GuanPai or Zhang15. With none of them
+                    // deck is sized only by JingDianWanFa, GuanPai or Zhang15. With none of them
                     // set it stays null, and cardnum stays 0.
-                    array[num4].ID = i;
-                    array[num4].Flower = (byte)flower;
-                    array[num4].Num = (byte)num5;
+                    deck[dealt].ID = i;
+                    deck[dealt].Flower = (byte)flower;
+                    deck[dealt].Num = (byte)num;
                     // GameNum is the play rank. Num 1 becomes 14 and Num 2 becomes 16, so both sit
                     // above 13, and every other Num keeps its value.
-                    array[num4].GameNum = (byte)((num5 != 1) ? ((num5 == 2) ? 16 : num5) : 14);
-                    array[num4].GameOwer = 0;
-                    array[num4].Score = 0;
-                    array[num4].GameState = 1;
-                    num4++;
+                    deck[dealt].GameNum = (byte)((num != 1) ? ((num == 2) ? 16 : num) : 14);
+                    deck[dealt].GameOwer = 0;
+                    deck[dealt].Score = 0;
+                    deck[dealt].GameState = 1;
+                    dealt++;
                 }
             }
 
             // Shuffles PlayNum-1 times, which is once for two players and twice for three.
-            for (byte i = 1; i < GamePack.Info.PlayNum; i = (byte)(i + 1))
+            for (byte i = 1; i < GamePack.Info.PlayNum; i++)
             {
-                PukeTool.ShuffleArray(ref array, Random);
+                PukeTool.ShuffleArray(ref deck, Random);
             }
 
-            num4 = 0;
+            dealt = 0;
 
             // On the first game of a series with HeiTao3BiChu on, a random seat gets the GameNum
             // 3, Flower 1 card as its first card, and the rest are dealt in shuffled order.
-            int num6 = -1;
+            int heiTao3Seat = -1;
             if (logicMemory.WarCount == 0 && Rule.HeiTao3BiChu)
             {
-                num6 = Random.Next(0, GamePack.Info.PlayNum);
+                heiTao3Seat = Random.Next(0, GamePack.Info.PlayNum);
             }
 
-            if (num6 >= 0)
+            if (heiTao3Seat >= 0)
             {
-                var list = array.ToList();
+                var list = deck.ToList();
                 for (int j = 0; j < GamePack.Info.PlayNum; j++)
                 {
                     GamePack.CardPack.Cards[j].Init(cardnum);
                     for (int k = 0; k < cardnum; k++)
                     {
-                        if (k == 0 && j == num6)
+                        if (k == 0 && j == heiTao3Seat)
                         {
                             var card = list.Find(x => x.GameNum == 3 && x.Flower == 1);
                             // list.Find returns a default struct when there is no match, so ID 0
@@ -1088,7 +1067,7 @@ namespace PdkFriendServer.Logic
                     GamePack.CardPack.Cards[j].Init(cardnum);
                     for (int k = 0; k < cardnum; k++)
                     {
-                        GamePack.CardPack.Cards[j].CardInfos[k] = array[num4++];
+                        GamePack.CardPack.Cards[j].CardInfos[k] = deck[dealt++];
                     }
 
                     GamePack.Info.ShenYuCard[j] = cardnum;
@@ -1103,7 +1082,7 @@ namespace PdkFriendServer.Logic
                     Log($"-------------{j + 1}开始-----------------------------", DebugLevel.Info);
                     for (int l = 0; l < GamePack.CardPack.Cards[j].CardInfos.Length; l++)
                     {
-                        Log($"{GamePack.CardPack.Cards[j].CardInfos[l].ToString()}", DebugLevel.Info);
+                        Log(GamePack.CardPack.Cards[j].CardInfos[l].ToString(), DebugLevel.Info);
                     }
                 }
             }
@@ -1156,28 +1135,28 @@ namespace PdkFriendServer.Logic
             if (pos <= 0 || pos > GamePack.Info.PlayNum)
                 return null;
             pos--;
-            return GameFix.Poker.PokerLogic.GetCardByIds(GamePack.CardPack.Cards[pos].CardInfos, ids);
+            return PokerLogic.GetCardByIds(GamePack.CardPack.Cards[pos].CardInfos, ids);
         }
 
         private byte CalcPlayBombRule(int pos)
         {
             if (pos < 0 || pos >= GamePack.Info.PlayNum)
                 return 0;
-            Dictionary<int, int> dic = new Dictionary<int, int>();
-            foreach (var ci in GamePack.CardPack.Cards[pos].CardInfos)
+            Dictionary<int, int> numCounts = new Dictionary<int, int>();
+            foreach (var card in GamePack.CardPack.Cards[pos].CardInfos)
             {
-                if (dic.ContainsKey(ci.GameNum))
+                if (numCounts.ContainsKey(card.GameNum))
                 {
-                    dic[ci.GameNum]++;
+                    numCounts[card.GameNum]++;
                 }
                 else
                 {
-                    dic[ci.GameNum] = 1;
+                    numCounts[card.GameNum] = 1;
                 }
             }
 
             byte num = 0;
-            foreach (var item in dic)
+            foreach (var item in numCounts)
             {
                 if (item.Value <= 2)
                 {
@@ -1791,19 +1770,19 @@ namespace PdkFriendServer.Logic
             {
                 if (cards == null || cards.Count <= 0)
                     return false;
-                bool allzero;
+                bool noOnePlayed;
                 if (GamePack.Info.PlayNum == 2)
                 {
                     // The Flower-1 card is sought only while all hands are still the same size,
                     // meaning no one has played.
-                    allzero = GamePack.Info.ShenYuCard[0] == GamePack.Info.ShenYuCard[1];
+                    noOnePlayed = GamePack.Info.ShenYuCard[0] == GamePack.Info.ShenYuCard[1];
                 }
                 else
                 {
-                    allzero = GamePack.Info.ShenYuCard[0] == GamePack.Info.ShenYuCard[1] &&
+                    noOnePlayed = GamePack.Info.ShenYuCard[0] == GamePack.Info.ShenYuCard[1] &&
                            GamePack.Info.ShenYuCard[1] == GamePack.Info.ShenYuCard[2];
                 }
-                if (!allzero)
+                if (!noOnePlayed)
                     return false;
 
                 for (int i = 0; i < cards.Count; i++)
@@ -1866,16 +1845,16 @@ namespace PdkFriendServer.Logic
             if (GamePack.Info.MaxPlayCard.GameNum <= 0)
             {
                 //第一手
-                var lis = PdkCardAlgorithm.GetTipCard(GamePack.Info.MaxPlayCard, GamePack.CardPack.Cards[GamePack.Info.WhoPlay - 1].CardInfos.Where(x => x.GameState == 1).ToArray(), GamePack.Info.MaxPlayCard.Pos == 0 ? null : GamePack.CardPack.Cards[GamePack.Info.MaxPlayCard.Pos - 1].CardInfos, Rule.AAAIsZhaDan);
+                var leadTips = PdkCardAlgorithm.GetTipCard(GamePack.Info.MaxPlayCard, GamePack.CardPack.Cards[GamePack.Info.WhoPlay - 1].CardInfos.Where(x => x.GameState == 1).ToArray(), GamePack.Info.MaxPlayCard.Pos == 0 ? null : GamePack.CardPack.Cards[GamePack.Info.MaxPlayCard.Pos - 1].CardInfos, Rule.AAAIsZhaDan);
                 // When the next seat holds one card under XiaJiaBaoDan, the lead is the last tip,
                 // not the first.
-                int selPOs = Rule.XiaJiaBaoDan && GamePack.Info.ShenYuCard[GetNextPos(GamePack.Info.WhoPlay) -1] == 1 ? lis.Count - 1 : 0;
+                int selPos = Rule.XiaJiaBaoDan && GamePack.Info.ShenYuCard[GetNextPos(GamePack.Info.WhoPlay) -1] == 1 ? leadTips.Count - 1 : 0;
 
                 if (Rule.HeiTao3BiChu && logicMemory.WarCount == 0)
                 {
-                    if (GetHei3Index(lis, out var index) && index >= 0)
+                    if (GetHei3Index(leadTips, out var index) && index >= 0)
                     {
-                        selPOs = index;
+                        selPos = index;
                     }
                 }
 
@@ -1883,8 +1862,8 @@ namespace PdkFriendServer.Logic
                 {
                     Pos = GamePack.Info.WhoPlay,
                     Type = CardType1.TeshuPdk,
-                    GameNum = lis[selPOs][0].GameNum,
-                    Ids = lis[selPOs].Select(x => x.ID).ToArray()
+                    GameNum = leadTips[selPos][0].GameNum,
+                    Ids = leadTips[selPos].Select(x => x.ID).ToArray()
                 };
                 Log($"who:{GamePack.Info.WhoPlay}先出 ,托管出的牌：{sendCard}", DebugLevel.Info);
                 GamePack.Info.ActivePlayCard = sendCard;
@@ -1892,16 +1871,16 @@ namespace PdkFriendServer.Logic
             else
             {
                 var allCard = GamePack.CardPack.Cards[GamePack.Info.WhoPlay - 1].CardInfos.Where(x => x.GameState == 1).ToArray();
-                var li2 = PdkCardAlgorithm.GetTipCard(GamePack.Info.MaxPlayCard, allCard, GamePack.Info.MaxPlayCard.Pos == 0 ? null : GamePack.CardPack.Cards[GamePack.Info.MaxPlayCard.Pos - 1].CardInfos, Rule.AAAIsZhaDan, true);
+                var tips = PdkCardAlgorithm.GetTipCard(GamePack.Info.MaxPlayCard, allCard, GamePack.Info.MaxPlayCard.Pos == 0 ? null : GamePack.CardPack.Cards[GamePack.Info.MaxPlayCard.Pos - 1].CardInfos, Rule.AAAIsZhaDan, true);
                 //从手牌里取后最后一个最小的
-                PlayOutCardPdkF upack1 = new PlayOutCardPdkF()
+                PlayOutCardPdkF followCard = new PlayOutCardPdkF()
                 {
                     Pos = GamePack.Info.WhoPlay
                 };
 
-                if (li2 == null || li2.Count <= 0)
+                if (tips == null || tips.Count <= 0)
                 {
-                    upack1.Type = CardType1.CrfPdk;
+                    followCard.Type = CardType1.Pass;
                 }
                 else
                 {
@@ -1909,32 +1888,32 @@ namespace PdkFriendServer.Logic
                     if (client.outline == 1 && !client.isDePosit)
                         return;
 
-                    upack1.Type = PdkCardAlgorithm.IsZhaDan(li2[li2.Count - 1].ToArray(), Rule.AAAIsZhaDan, true)
+                    followCard.Type = PdkCardAlgorithm.IsZhaDan(tips[tips.Count - 1].ToArray(), Rule.AAAIsZhaDan, true)
                         ? CardType1.Zhadan
                         : GamePack.Info.MaxPlayCard.Type;
 
-                    int selPOs = Rule.XiaJiaBaoDan && GamePack.Info.ShenYuCard[GetNextPos(GamePack.Info.WhoPlay) - 1] == 1 && upack1.Type == CardType1.TeshuPdk ? 0 : li2.Count - 1;
-                    upack1.GameNum = li2[selPOs][0].GameNum;
-                    upack1.Ids = li2[selPOs].Select(x => x.ID).ToArray();
+                    int selPos = Rule.XiaJiaBaoDan && GamePack.Info.ShenYuCard[GetNextPos(GamePack.Info.WhoPlay) - 1] == 1 && followCard.Type == CardType1.Single ? 0 : tips.Count - 1;
+                    followCard.GameNum = tips[selPos][0].GameNum;
+                    followCard.Ids = tips[selPos].Select(x => x.ID).ToArray();
                     //托管三带一弯折处理 处理成三带二
-                    if (upack1.Type == CardType1.FeijiDaiDui || upack1.Type == CardType1.Sandaiyi)
+                    if (followCard.Type == CardType1.FeijiDaiDui || followCard.Type == CardType1.Sandai)
                     {
                         // Kickers are widened to a pair per triple from the lowest remaining
                         // cards. Example: a 4-card three-with-one becomes 5 cards.
-                        var dui = upack1.Ids.Length / 3 * 2;
+                        var dui = followCard.Ids.Length / 3 * 2;
                         // Except relies on the card structs' default equality to remove the chosen
                         // cards.
-                        var shengyu = allCard.Except(li2[selPOs]);
-                        List<TCardInfoPdkF> lis = new List<TCardInfoPdkF>(16);
-                        lis.AddRange(li2[selPOs]);
-                        lis.AddRange(shengyu.Reverse().Take(dui));
-                        upack1.Ids = lis.Select(x => x.ID).ToArray();
+                        var shengyu = allCard.Except(tips[selPos]);
+                        List<TCardInfoPdkF> withKickers = new List<TCardInfoPdkF>(16);
+                        withKickers.AddRange(tips[selPos]);
+                        withKickers.AddRange(shengyu.Reverse().Take(dui));
+                        followCard.Ids = withKickers.Select(x => x.ID).ToArray();
                     }
 
                 }
 
-                Log($"who:{GamePack.Info.WhoPlay}跟牌 pai:{GamePack.Info.MaxPlayCard}托管出的牌：{upack1}", DebugLevel.Info);
-                GamePack.Info.ActivePlayCard = upack1;
+                Log($"who:{GamePack.Info.WhoPlay}跟牌 pai:{GamePack.Info.MaxPlayCard}托管出的牌：{followCard}", DebugLevel.Info);
+                GamePack.Info.ActivePlayCard = followCard;
             }
 
             Debug.Info("打牌托管GameDo!");
