@@ -95,7 +95,7 @@ public class HostedTableTests
             return Send(Claim(seat, cards, type ?? play.Type, rank ?? play.GameNum));
         }
 
-        public bool Pass(int seat) => Send(Claim(seat, Array.Empty<TCardInfoPdkF>(), CardType1.CrfPdk, 0));
+        public bool Pass(int seat) => Send(Claim(seat, Array.Empty<TCardInfoPdkF>(), CardType1.Pass, 0));
 
         public static PdkLogicInfo Claim(int seat, TCardInfoPdkF[] cards, CardType1 type, int rank) =>
             new PdkLogicInfo { WhoPlay = (byte)seat, ActivePlayCard = Cards.Play(type, rank, cards, seat) };

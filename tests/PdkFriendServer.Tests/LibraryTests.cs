@@ -66,10 +66,10 @@ public class LibraryTests
         Assert.Equal(0, tracker.RemainingCount(9, view.MyHand));
         Assert.Equal(1, tracker.RemainingCount(16, view.MyHand));
         Assert.Equal(0, tracker.BombsOutside(view.MyHand));
-        Assert.False(tracker.IsAbsolutelyHighest(view.MyHand, 12, 2, CardType1.Double));
-        Assert.True(tracker.IsAbsolutelyHighest(view.MyHand, 16, 1, CardType1.Single));
-        Assert.False(tracker.CanAnyoneBeat(view.MyHand, Play(CardType1.Bomb, 16, Hand("2 2 2 2"))));
-        Assert.True(tracker.CanAnyoneBeat(view.MyHand, Play(CardType1.Single, 13, Hand("K"))));
+        Assert.False(tracker.IsAbsolutelyHighest(view.MyHand, 12, 2, CardType1.DUI_ZI));
+        Assert.True(tracker.IsAbsolutelyHighest(view.MyHand, 16, 1, CardType1.DAN_ZHANG));
+        Assert.False(tracker.CanAnyoneBeat(view.MyHand, Play(CardType1.ZHADAN, 16, Hand("2 2 2 2"))));
+        Assert.True(tracker.CanAnyoneBeat(view.MyHand, Play(CardType1.DAN_ZHANG, 13, Hand("K"))));
 
         // Seat 2 passed on a pair of 3s: it may hold higher cards, but no higher pair.
         view.MaxPlayCard = Play(CardType1.DUI_ZI, 3, new[] { Card(3, 3), Card(3, 4) }, 1);
@@ -86,15 +86,15 @@ public class LibraryTests
         var tracker = new CardTracker();
         // Only K K A A beats J J Q Q when the queens are held; only K K K A A A beats a J-Q plane when all four are.
         var pairs = Hand("J J Q Q Q");
-        Assert.False(tracker.IsAbsolutelyHighest(pairs, 11, 4, CardType1.CountinuousTwo));
-        Assert.True(tracker.CanAnyoneBeat(pairs, Play(CardType1.CountinuousTwo, 11, Pick(pairs, "J J Q Q"))));
+        Assert.False(tracker.IsAbsolutelyHighest(pairs, 11, 4, CardType1.LIANDUI));
+        Assert.True(tracker.CanAnyoneBeat(pairs, Play(CardType1.LIANDUI, 11, Pick(pairs, "J J Q Q"))));
         var plane = Hand("J J J Q Q Q Q");
-        Assert.False(tracker.IsAbsolutelyHighest(plane, 11, 6, CardType1.CountinuousPlaneWithTwo));
+        Assert.False(tracker.IsAbsolutelyHighest(plane, 11, 6, CardType1.FEIJI));
         Assert.True(tracker.CanAnyoneBeat(plane, Play(CardType1.Plane, 11, Pick(plane, "J J J Q Q Q"))));
 
         var withKickers = Hand("9 9 9 9 3 4");
-        Assert.True(tracker.CanAnyoneBeat(withKickers, Play(CardType1.ThreeWithTwo, 9, Pick(withKickers, "9 9 9 3 4"))));
-        Assert.True(tracker.CanAnyoneBeat(withKickers, Play(CardType1.FourWithTwo, 9, withKickers)));
+        Assert.True(tracker.CanAnyoneBeat(withKickers, Play(CardType1.SAN_DAI_ER, 9, Pick(withKickers, "9 9 9 3 4"))));
+        Assert.True(tracker.CanAnyoneBeat(withKickers, Play(CardType1.SIDAI_2, 9, withKickers)));
     }
 
     [Theory]
@@ -109,6 +109,6 @@ public class LibraryTests
         var play = EndgameSolver.Solve(view.MyHand, view, tracker, new Random(7));
         Assert.NotNull(play);
         Assert.Equal(16, play.Value.GameNum);
-        Assert.Equal(CardType1.Single, play.Value.Type);
+        Assert.Equal(CardType1.DAN_ZHANG, play.Value.Type);
     }
 }

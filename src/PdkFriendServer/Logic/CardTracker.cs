@@ -176,14 +176,14 @@ namespace PdkFriendServer.Logic
         public bool IsAbsolutelyHighest(TCardInfoPdkF[] myHand, int gameNum, int count, CardType1 type)
         {
             // 炸弹：没有更大的炸弹就没人压得过
-            if (type == CardType1.Bomb) return !HasHigherRank(gameNum, 4, myHand);
+            if (type == CardType1.ZHADAN) return !HasHigherRank(gameNum, 4, myHand);
 
             // 单张/对子/三条：本身够大 → 没人压得过
-            if (type == CardType1.Single || type == CardType1.Double || type == CardType1.ThreeSame)
+            if (type == CardType1.DAN_ZHANG || type == CardType1.DUI_ZI || type == CardType1.ThreeAndNone)
                 return !HasHigherRank(gameNum, count, myHand);
 
             // 三带二：主三条够大，且手外不可能有炸弹
-            if (type == CardType1.ThreeWithTwo)
+            if (type == CardType1.SAN_DAI_ER)
             {
                 // The triple is checked first; a stronger triple outside the hand is enough to
                 // answer false without counting bombs.
@@ -192,19 +192,19 @@ namespace PdkFriendServer.Logic
             }
 
             // 四带：主四张够大 → 没人压得过
-            if (type == CardType1.FourWithTwo || type == CardType1.FourWithThree)
+            if (type == CardType1.SIDAI_2 || type == CardType1.SIDAI_3)
                 return !HasHigherRank(gameNum, 4, myHand);
 
             // 顺子：是否存在更大的顺子（用剩余牌合成）
-            if (type == CardType1.CountinuousOne)
+            if (type == CardType1.SHUN_ZI)
                 return !HasHigherStraightEx(gameNum, count, myHand);
 
             // 连对
-            if (type == CardType1.CountinuousTwo)
+            if (type == CardType1.LIANDUI)
                 return !HasHigherLianDuiEx(gameNum, count / 2, myHand);
 
             // 飞机
-            if (type == CardType1.Plane || type == CardType1.CountinuousPlaneWithTwo)
+            if (type == CardType1.Plane || type == CardType1.FEIJI)
                 return !HasHigherPlaneEx(gameNum, count / 3, myHand);
 
             // Types not listed are never reported as unbeatable.
@@ -408,7 +408,7 @@ namespace PdkFriendServer.Logic
             foreach (var constraint in _opponentConstraints[oppIdx])
             {
                 // Only single-card passes lower MaxRank, down to the rank that was not beaten.
-                if (constraint.Type == CardType1.Single && constraint.GameNum > 0)
+                if (constraint.Type == CardType1.DAN_ZHANG && constraint.GameNum > 0)
                 {
                     if (pred.MaxRank > constraint.GameNum)
                         pred.MaxRank = constraint.GameNum;
@@ -467,24 +467,24 @@ namespace PdkFriendServer.Logic
 
             switch (play.Type)
             {
-                case CardType1.Single:
+                case CardType1.DAN_ZHANG:
                     return HasHigherUnseen(myNum, 1, myHand);
-                case CardType1.Double:
+                case CardType1.DUI_ZI:
                     return HasHigherUnseen(myNum, 2, myHand);
-                case CardType1.Bomb:
+                case CardType1.ZHADAN:
                     return HasHigherUnseen(myNum, 4, myHand);
-                case CardType1.CountinuousOne:
+                case CardType1.SHUN_ZI:
                     return HasHigherStraight(myNum, myCount, myHand);
-                case CardType1.CountinuousTwo:
+                case CardType1.LIANDUI:
                     return HasHigherLianDui(myNum, myCount / 2, myHand);
                 case CardType1.Plane:
-                case CardType1.CountinuousPlaneWithTwo:
+                case CardType1.FEIJI:
                     return HasHigherPlane(myNum, myCount / 3, myHand);
                 // With kickers, only the main rank's copies are compared.
-                case CardType1.ThreeWithTwo:
+                case CardType1.SAN_DAI_ER:
                     return HasHigherUnseen(myNum, 3, myHand);
-                case CardType1.FourWithTwo:
-                case CardType1.FourWithThree:
+                case CardType1.SIDAI_2:
+                case CardType1.SIDAI_3:
                     return HasHigherUnseen(myNum, 4, myHand);
                 default:
                     // Other types are compared on the main rank, needing as many copies of one
@@ -662,13 +662,13 @@ namespace PdkFriendServer.Logic
             {
                 switch (c.Type)
                 {
-                    case CardType1.Single:
+                    case CardType1.DAN_ZHANG:
                         // An opponent who passed on a single is assumed to hold no card above that
                         // rank, and one who passed on a pair no pair above it. Other play types
                         // impose no limit here.
                         if (card.GameNum > c.GameNum) return false;
                         break;
-                    case CardType1.Double:
+                    case CardType1.DUI_ZI:
                         if (card.GameNum > c.GameNum && hand.Any(h => h.GameNum == card.GameNum)) return false;
                         break;
                 }

@@ -99,7 +99,7 @@ public static class EndgameSolver
         }
 
         if (bestTip.Count == 0)
-            return new PlayOutCardPdkF { Pos = (byte)me, Type = GameMessage.CardType1.PassCard };
+            return new PlayOutCardPdkF { Pos = (byte)me, Type = GameMessage.CardType1.Pass };
 
         return new PlayOutCardPdkF
         {

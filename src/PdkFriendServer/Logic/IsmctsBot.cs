@@ -307,7 +307,7 @@ namespace PdkFriendServer.Logic
             {
                 var s = scored[i]; var p = s.play;
                 // Passes and untyped plays get no rank-based bonus.
-                if (p.Type == CardType1.AAA_NULL || p.Ids == null || p.Ids.Length == 0) continue;
+                if (p.Type == CardType1.Pass || p.Ids == null || p.Ids.Length == 0) continue;
                 // A play no unseen card can beat gets +0.15. That rises to 0.25 when 2 or fewer
                 // plays would remain, and to 0.2 for multi-card plays.
                 if (_tracker.IsAbsolutelyHighest(hand, p.GameNum, p.Ids.Length, p.Type))
@@ -327,7 +327,7 @@ namespace PdkFriendServer.Logic
             for (int i = 0; i < scored.Count; i++)
             {
                 var s = scored[i]; var p = s.play;
-                if (p.Type == CardType1.AAA_NULL || p.Ids == null || p.Ids.Length == 0) continue;
+                if (p.Type == CardType1.Pass || p.Ids == null || p.Ids.Length == 0) continue;
 
                 int myRank = p.GameNum;
                 bool willBeBeaten = false;
@@ -335,27 +335,27 @@ namespace PdkFriendServer.Logic
 
                 switch (p.Type)
                 {
-                    case CardType1.AAA_Single:
+                    case CardType1.DAN_ZHANG:
                         willBeBeaten = oppLeft.MaxRank > myRank || oppRight.MaxRank > myRank;
                         // "Will beat" needs both predictions to be non-empty (MaxRank > 0) and
                         // neither to hold a higher rank.
                         willBeat = oppLeft.MaxRank > 0 && oppRight.MaxRank > 0
                             && oppLeft.MaxRank <= myRank && oppRight.MaxRank <= myRank;
                         break;
-                    case CardType1.AAA_Pair:
+                    case CardType1.DUI_ZI:
                         willBeBeaten = oppLeft.LikelyPairs.Any(r => r > myRank)
                             || oppRight.LikelyPairs.Any(r => r > myRank);
                         willBeat = oppLeft.LikelyNoPairHigherThan(myRank) && oppRight.LikelyNoPairHigherThan(myRank)
                             && oppLeft.MaxRank > 0 && oppRight.MaxRank > 0;
                         break;
-                    case CardType1.AAA_Three:
-                    case CardType1.AAA_ThreeY2:
+                    case CardType1.ThreeAndNone:
+                    case CardType1.SAN_DAI_ER:
                         willBeBeaten = oppLeft.LikelyTriples.Any(r => r > myRank)
                             || oppRight.LikelyTriples.Any(r => r > myRank);
                         willBeat = oppLeft.LikelyTriples.Count == 0 && oppRight.LikelyTriples.Count == 0
                             && oppLeft.MaxRank > 0 && oppRight.MaxRank > 0;
                         break;
-                    case CardType1.AAA_ShunZi:
+                    case CardType1.SHUN_ZI:
                         int myLen = p.Ids.Length;
                         // A straight is treated as beatable only when an opponent has a run at
                         // least as long and a higher top rank. No beat bonus applies to straights.
@@ -375,8 +375,8 @@ namespace PdkFriendServer.Logic
                 // Long or bomb-like shapes lose 0.03 when either opponent is more than 30% likely
                 // to hold a bomb.
                 double bombProb = Math.Max(oppLeft.BombProbability, oppRight.BombProbability);
-                if (bombProb > 0.3 && (p.Type == CardType1.AAA_Quad || p.Type == CardType1.AAA_ShunZi
-                    || p.Type == CardType1.AAA_ThreeY2 || p.Type == CardType1.AAA_TwoShun))
+                if (bombProb > 0.3 && (p.Type == CardType1.ZHADAN || p.Type == CardType1.SHUN_ZI
+                    || p.Type == CardType1.SAN_DAI_ER || p.Type == CardType1.LIANDUI))
                     s.winRate -= 0.03;
 
                 scored[i] = (p, s.winRate, s.handMinPlays, s.isMulti);
@@ -472,14 +472,14 @@ namespace PdkFriendServer.Logic
                     Type = fp.Type,
                     Ids = fp.Ids?.ToArray()
                 };
-                if (fp.Type != CardType1.AAA_NULL && fp.Ids != null)
+                if (fp.Type != CardType1.Pass && fp.Ids != null)
                     foreach (var cid in fp.Ids)
                         simHands[me - 1].RemoveAll(c => c.ID == cid);
 
                 currentPlayer = me % 3 + 1;
                 // A pass leaves the real table card in place, so the next player must still beat
                 // it, not lead freely.
-                if (fp.Type == CardType1.AAA_NULL)
+                if (fp.Type == CardType1.Pass)
                     last = CloneCard(view.MaxPlayCard);
                 passCount = 0;
             }
@@ -539,7 +539,7 @@ namespace PdkFriendServer.Logic
                             last = new PlayOutCardPdkF
                             {
                                 Pos = (byte)currentPlayer, GameNum = leadBest[0].GameNum,
-                                Type = CardType1.AAA_Single,
+                                Type = CardType1.DAN_ZHANG,
                                 Ids = leadBest.Select(c => c.ID).ToArray()
                             };
                             foreach (var cid in last.Ids)
@@ -674,25 +674,25 @@ namespace PdkFriendServer.Logic
         internal static CardType1 InferType(List<TCardInfoPdkF> cards)
         {
             int c = cards.Count;
-            if (c == 1) return CardType1.AAA_Single;
-            if (c == 2) return CardType1.AAA_Pair;
+            if (c == 1) return CardType1.DAN_ZHANG;
+            if (c == 2) return CardType1.DUI_ZI;
             // 按点数统计张数
             var counts = cards.GroupBy(c => c.GameNum).Select(g => g.Count()).OrderByDescending(x => x).ToList();
             // 炸弹/四带
             if (counts[0] == 4)
             {
                 // Only 4, 6 and 7-card shapes with a four-of-a-kind get quad types. Other shapes
-                // with a count of 3 or more become ThreeY2.
-                if (c == 4) return CardType1.AAA_Quad;
-                if (c == 6) return CardType1.AAA_QuadPair;     // 4+2
-                if (c == 7) return CardType1.AAA_QuadTriple;   // 4+3
+                // with a count of 3 or more become SAN_DAI_ER.
+                if (c == 4) return CardType1.ZHADAN;
+                if (c == 6) return CardType1.SIDAI_2;     // 4+2
+                if (c == 7) return CardType1.SIDAI_3;   // 4+3
             }
             // 飞机 / 三顺
-            if (counts[0] >= 3) return CardType1.AAA_ThreeY2;
+            if (counts[0] >= 3) return CardType1.SAN_DAI_ER;
             // 拖拉机 / 连对
-            if (counts[0] == 2 && c % 2 == 0) return CardType1.AAA_TwoShun;
+            if (counts[0] == 2 && c % 2 == 0) return CardType1.LIANDUI;
             // 顺子
-            return CardType1.AAA_ShunZi;
+            return CardType1.SHUN_ZI;
         }
 
         private static PlayOutCardPdkF MakePlay(List<TCardInfoPdkF> cards, int pos) => new()
@@ -800,6 +800,6 @@ namespace PdkFriendServer.Logic
             Ids = s.Ids?.ToArray()
         };
 
-        private static PlayOutCardPdkF Pass(PdkBotView v) => new() { Pos = (byte)v.MyPos, Type = CardType1.AAA_NULL };
+        private static PlayOutCardPdkF Pass(PdkBotView v) => new() { Pos = (byte)v.MyPos, Type = CardType1.Pass };
     }
 }

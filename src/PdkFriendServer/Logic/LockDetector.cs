@@ -81,7 +81,7 @@ namespace PdkFriendServer.Logic
             {
                 // Only four cards of a rank make up the bomb, even if the group holds more.
                 var cards = g.Take(4).ToList();
-                var play = MakePlay(cards, CardType1.Bomb);
+                var play = MakePlay(cards, CardType1.ZHADAN);
                 if (!tracker.CanAnyoneBeat(fullHand, play))
                     candidates.Add((play, 1000));
             }
@@ -90,7 +90,7 @@ namespace PdkFriendServer.Logic
             foreach (var g in groups.Where(g => g.Count() >= 2))
             {
                 var cards = g.Take(2).ToList();
-                var play = MakePlay(cards, CardType1.Dui);
+                var play = MakePlay(cards, CardType1.DUI_ZI);
                 if (!tracker.CanAnyoneBeat(fullHand, play))
                     candidates.Add((play, cards[0].GameNum * 10 + 2));
             }
@@ -108,7 +108,7 @@ namespace PdkFriendServer.Logic
                 if (remaining2.Count == 2)
                 {
                     var combo = cards.Concat(remaining2).ToList();
-                    var tp = MakePlay(combo, CardType1.ThreeAndOne);
+                    var tp = MakePlay(combo, CardType1.SAN_DAI_ER);
                     if (!tracker.CanAnyoneBeat(fullHand, tp))
                         candidates.Add((tp, combo[0].GameNum * 10 + 5));
                 }
@@ -122,7 +122,7 @@ namespace PdkFriendServer.Logic
             // 5. Single - only if unbeatable (rare)
             foreach (var g3 in hand.OrderByDescending(c => c.GameNum).Select(c => new List<TCardInfoPdkF> { c }))
             {
-                var play = MakePlay(g3, CardType1.Single);
+                var play = MakePlay(g3, CardType1.DAN_ZHANG);
                 if (!tracker.CanAnyoneBeat(fullHand, play))
                 {
                     candidates.Add((play, g3[0].GameNum));
@@ -160,7 +160,7 @@ namespace PdkFriendServer.Logic
                         .SelectMany(r => hand.Where(c => c.GameNum == r).Take(1))
                         .ToList();
 
-                    var play = MakePlay(cards, CardType1.Seq);
+                    var play = MakePlay(cards, CardType1.SHUN_ZI);
                     if (!tracker.CanAnyoneBeat(fullHand, play))
                         return (play, len * 10);
                 }

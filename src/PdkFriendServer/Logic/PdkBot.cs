@@ -89,7 +89,7 @@ namespace PdkFriendServer.Logic
             if (l <= 2 || r <= 2) score += 500;
             score += (20 - remainingAfter) * 15;
 
-            bool isBomb = play.Type == CardType1.ZhaDan ||
+            bool isBomb = play.Type == CardType1.ZHADAN ||
                 (play.Ids != null && play.Ids.Length == 4 &&
                     view.MyHand.Count(x => x.GameNum == play.GameNum && x.GameState == 1) == 4);
             if (isBomb)

@@ -178,7 +178,7 @@ namespace PdkFriendServer.Logic
                         //出下所有的牌
                         bool isValid = PdkCardAlgorithm.GetOutCard(cards, cards, Rule, out var outCard);
                         bool isbomb = PdkCardAlgorithm.IsHaveBomb(cards, Rule.AAAIsZhaDan);
-                        if (isValid && outCard.Ids.Length == cards.Length && outCard.Type != CardType1.SidaiErdui && outCard.Type != CardType1.SidaiSandui && !isbomb)
+                        if (isValid && outCard.Ids.Length == cards.Length && outCard.Type != CardType1.SIDAI_2 && outCard.Type != CardType1.SIDAI_3 && !isbomb)
                         {
                             outCard.Pos = GamePack.Info.WhoPlay;
                             GamePack.Info.ActivePlayCard = outCard;
@@ -373,12 +373,12 @@ namespace PdkFriendServer.Logic
                 outpos = GamePack.Info.ActivePlayCard.Pos;
                 SetCardToOut(GamePack.Info.ActivePlayCard.Pos, GamePack.Info.ActivePlayCard.Ids);
                 //计算扎弹分
-                if (Rule.ZhaDanDeFen && GamePack.Info.ActivePlayCard.Type == CardType1.Zhadan)
+                if (Rule.ZhaDanDeFen && GamePack.Info.ActivePlayCard.Type == CardType1.ZHADAN)
                 {
                     AddZhaDanCount(GamePack.Info.ActivePlayCard.Pos, 1);
                     // Under BiYa, beating a bomb with a bomb also cancels the previous bomb's
                     // reward.
-                    if (Rule.BiYa && GamePack.Info.MaxPlayCard.Type == CardType1.Zhadan)
+                    if (Rule.BiYa && GamePack.Info.MaxPlayCard.Type == CardType1.ZHADAN)
                     {
                         AddZhaDanCount(GamePack.Info.MaxPlayCard.Pos, -1);
                     }
@@ -815,7 +815,7 @@ namespace PdkFriendServer.Logic
                                 var act = new PlayOutCardPdkF()
                                 {
                                     Pos = (byte)i,
-                                    Type = CardType1.CrfPdk
+                                    Type = CardType1.Pass
                                 };
                                 GamePack.Info.ActivePlayCard = act;
                                 if (CheckPack(GamePack.Info))
@@ -1451,18 +1451,18 @@ namespace PdkFriendServer.Logic
             }
 
             // GameNum 0 marks a fresh trick, where passing is not allowed.
-            if (GamePack.Info.MaxPlayCard.GameNum == 0 && payCard.Type == CardType1.CrfPdk)
+            if (GamePack.Info.MaxPlayCard.GameNum == 0 && payCard.Type == CardType1.Pass)
                 return false;
 
             //第一次发牌就出炸弹需要客户端判断是否为无效牌，如果为无效牌只能选不出牌
-            if (GamePack.Info.MaxPlayCard.GameNum > 0 && payCard.Type == CardType1.CrfPdk)
+            if (GamePack.Info.MaxPlayCard.GameNum > 0 && payCard.Type == CardType1.Pass)
             {
                 // Without BiYa, a pass is always allowed unless XiaJiaBaoDan is on, the top play
-                // is TeshuPdk, and the next seat holds one card. In that case it must pass the
+                // is a single, and the next seat holds one card. In that case it must pass the
                 // no-bigger test below.
                 if (!Rule.BiYa && !Rule.XiaJiaBaoDan)
                     return true;
-                if (!Rule.BiYa && Rule.XiaJiaBaoDan && GamePack.Info.MaxPlayCard.Type != CardType1.TeshuPdk)
+                if (!Rule.BiYa && Rule.XiaJiaBaoDan && GamePack.Info.MaxPlayCard.Type != CardType1.DAN_ZHANG)
                     return true;
                 if (!Rule.BiYa && Rule.XiaJiaBaoDan && GamePack.Info.ShenYuCard[GetNextPos(payCard.Pos) - 1] != 1)
                     return true;
@@ -1473,19 +1473,19 @@ namespace PdkFriendServer.Logic
                 return false;
 
             //出的牌型与点数必须与手上实际的牌一致
-            if (payCard.Type != CardType1.CrfPdk && !CheckPaiType(payCard))
+            if (payCard.Type != CardType1.Pass && !CheckPaiType(payCard))
                 return false;
 
-            if (!Rule.AAAIsZhaDan && payCard.Type == CardType1.Zhadan && payCard.GameNum == 14)
+            if (!Rule.AAAIsZhaDan && payCard.Type == CardType1.ZHADAN && payCard.GameNum == 14)
                 return false;
 
-            if (!Rule.SiDai2 && payCard.Type == CardType1.SidaiErdui)
+            if (!Rule.SiDai2 && payCard.Type == CardType1.SIDAI_2)
                 return false;
-            if (!Rule.SiDai3 && payCard.Type == CardType1.SidaiSandui)
+            if (!Rule.SiDai3 && payCard.Type == CardType1.SIDAI_3)
                 return false;
 
             //可以顶牌且比牌为B1-B5
-            if ((Rule.BiYa || (Rule.XiaJiaBaoDan && GamePack.Info.MaxPlayCard.Type == CardType1.TeshuPdk && GamePack.Info.ShenYuCard[GetNextPos(payCard.Pos) - 1] == 1)) && payCard.Type == CardType1.CrfPdk)
+            if ((Rule.BiYa || (Rule.XiaJiaBaoDan && GamePack.Info.MaxPlayCard.Type == CardType1.DAN_ZHANG && GamePack.Info.ShenYuCard[GetNextPos(payCard.Pos) - 1] == 1)) && payCard.Type == CardType1.Pass)
             {
                 var li = GamePack.CardPack.Cards[payCard.Pos - 1].CardInfos.Where(x => x.GameState == 1).ToArray();
                 return !PdkCardAlgorithm.CheckHaveBigger(GamePack.Info.MaxPlayCard, li, GamePack.CardPack.Cards[GamePack.Info.MaxPlayCard.Pos - 1].CardInfos, Rule.AAAIsZhaDan);
@@ -1498,16 +1498,16 @@ namespace PdkFriendServer.Logic
                 // These lengths make the full kicker count required while the hand has enough
                 // cards. A short version is allowed only as the last cards. Example:
                 // three-with-one with 5 or more cards left must play 5.
-                if (payCard.Type == CardType1.Sandaiyi && cardnum >= 5 && payCard.Ids.Length < 5)
+                if (payCard.Type == CardType1.SAN_DAI_ER && cardnum >= 5 && payCard.Ids.Length < 5)
                     return false;
 
-                if (payCard.Type == CardType1.SidaiSandui && cardnum >= 7 && payCard.Ids.Length < 7)
+                if (payCard.Type == CardType1.SIDAI_3 && cardnum >= 7 && payCard.Ids.Length < 7)
                     return false;
 
-                if (payCard.Type == CardType1.SidaiErdui && cardnum >= 6 && payCard.Ids.Length < 6)
+                if (payCard.Type == CardType1.SIDAI_2 && cardnum >= 6 && payCard.Ids.Length < 6)
                     return false;
 
-                if (payCard.Type == CardType1.FeijiDaiDui)
+                if (payCard.Type == CardType1.FEIJI)
                 {
                     if (cardnum >= 10 && payCard.Ids.Length < 10)
                         return false;
@@ -1527,14 +1527,14 @@ namespace PdkFriendServer.Logic
 
                 if (GamePack.Info.MaxPlayCard.GameNum == 0)
                 {
-                    return payCard.Type != CardType1.CrfPdk; //不是每一轮的首打不能pass
+                    return payCard.Type != CardType1.Pass; //不是每一轮的首打不能pass
                 }
 
                 if (GamePack.Info.MaxPlayCard.Type == payCard.Type)
                 {
                     // For these types a play must match the top play's length and have a higher
                     // GameNum.
-                    if (payCard.Type == CardType1.TeshuPdk || payCard.Type == CardType1.Sandai || payCard.Type == CardType1.Shunzi || payCard.Type == CardType1.Liandui
+                    if (payCard.Type == CardType1.DAN_ZHANG || payCard.Type == CardType1.SAN_DAI_ER || payCard.Type == CardType1.SHUN_ZI || payCard.Type == CardType1.LIANDUI
                         )
                     {
                         return payCard.Ids.Length == GamePack.Info.MaxPlayCard.Ids.Length &&
@@ -1549,9 +1549,9 @@ namespace PdkFriendServer.Logic
                 {
                     // Against a different type only a bomb wins, and nothing of another type beats
                     // a bomb.
-                    if (GamePack.Info.MaxPlayCard.Type != CardType1.Zhadan)
+                    if (GamePack.Info.MaxPlayCard.Type != CardType1.ZHADAN)
                         //上家不为炸弹的情况
-                        return payCard.Type == CardType1.Zhadan;
+                        return payCard.Type == CardType1.ZHADAN;
 
                     return false;
                 }
@@ -1861,7 +1861,7 @@ namespace PdkFriendServer.Logic
                 PlayOutCardPdkF sendCard = new PlayOutCardPdkF()
                 {
                     Pos = GamePack.Info.WhoPlay,
-                    Type = CardType1.TeshuPdk,
+                    Type = CardType1.DAN_ZHANG,
                     GameNum = leadTips[selPos][0].GameNum,
                     Ids = leadTips[selPos].Select(x => x.ID).ToArray()
                 };
@@ -1889,14 +1889,14 @@ namespace PdkFriendServer.Logic
                         return;
 
                     followCard.Type = PdkCardAlgorithm.IsZhaDan(tips[tips.Count - 1].ToArray(), Rule.AAAIsZhaDan, true)
-                        ? CardType1.Zhadan
+                        ? CardType1.ZHADAN
                         : GamePack.Info.MaxPlayCard.Type;
 
-                    int selPos = Rule.XiaJiaBaoDan && GamePack.Info.ShenYuCard[GetNextPos(GamePack.Info.WhoPlay) - 1] == 1 && followCard.Type == CardType1.Single ? 0 : tips.Count - 1;
+                    int selPos = Rule.XiaJiaBaoDan && GamePack.Info.ShenYuCard[GetNextPos(GamePack.Info.WhoPlay) - 1] == 1 && followCard.Type == CardType1.DAN_ZHANG ? 0 : tips.Count - 1;
                     followCard.GameNum = tips[selPos][0].GameNum;
                     followCard.Ids = tips[selPos].Select(x => x.ID).ToArray();
                     //托管三带一弯折处理 处理成三带二
-                    if (followCard.Type == CardType1.FeijiDaiDui || followCard.Type == CardType1.Sandai)
+                    if (followCard.Type == CardType1.FEIJI || followCard.Type == CardType1.SAN_DAI_ER)
                     {
                         // Kickers are widened to a pair per triple from the lowest remaining
                         // cards. Example: a 4-card three-with-one becomes 5 cards.

@@ -126,7 +126,7 @@ public class SOIsmctsBot : IPdkBot
         // Only cards with GameState 1 are copied, so this bot's played cards never re-enter the
         // simulation.
         var my = myHand.Where(c => c.GameState == 1).ToList(); // 只克隆未出牌
-        if (myPlay != null && myPlay.Value.Type != CardType1.kCardTypeNull && myPlay.Value.Ids != null)
+        if (myPlay != null && myPlay.Value.Type != CardType1.Pass && myPlay.Value.Ids != null)
         {
             foreach (var id in myPlay.Value.Ids) my.RemoveAll(c => c.ID == id);
             // If the candidate play empties my hand, the game is already won and no simulation is
@@ -151,7 +151,7 @@ public class SOIsmctsBot : IPdkBot
 
         int current, maxPlayer;
         var maxPlay = new PlayOutCardPdkF();
-        if (myPlay != null && myPlay.Value.Type != CardType1.kCardTypeNull)
+        if (myPlay != null && myPlay.Value.Type != CardType1.Pass)
         {
             maxPlay = ClonePlay(myPlay.Value);
             // Simulation seats are relative (see SimLoop): after my own play I, seat 2, hold the
@@ -195,7 +195,7 @@ public class SOIsmctsBot : IPdkBot
 
         var tips = PdkCardAlgorithm.GetTipCard(
             isFirstPlay 
-                ? new PlayOutCardPdkF { Type = CardType1.kCardTypeNull } 
+                ? new PlayOutCardPdkF { Type = CardType1.Pass } 
                 : maxPlay,
             hand.ToArray(), null, false, false);
         if (tips != null && tips.Count > 0)
@@ -325,26 +325,23 @@ public class SOIsmctsBot : IPdkBot
     {
         int n = cards.Count;
         // The type is guessed from card count and rank multiplicity alone. For example, 5 cards of
-        // distinct ranks give ContinuousCard, and 3 distinct ranks fall through to OneCard.
-        if (n == 1) return CardType1.kCardTypeOneCard;
-        if (n == 2) return CardType1.kCardTypeOneCouple;
+        // distinct ranks give SHUN_ZI, and 3 distinct ranks fall through to DAN_ZHANG.
+        if (n == 1) return CardType1.DAN_ZHANG;
+        if (n == 2) return CardType1.DUI_ZI;
         var groups = cards.GroupBy(c => c.GameNum).Select(g => g.Count()).OrderByDescending(x => x).ToList();
         if (groups[0] == 4)
         {
-            if (n == 4) return CardType1.kCardTypeZhaDan4;
-            if (n == 6) return CardType1.kCardTypeTwoStick;
-            if (n == 7) return CardType1.kCardType4DaiDuiZi;
+            if (n == 4) return CardType1.ZHADAN;
+            if (n == 6) return CardType1.SIDAI_2;
+            if (n == 7) return CardType1.SIDAI_3;
         }
-        if (groups[0] >= 3) return n == 3 ? CardType1.kCardTypeThreeStick : CardType1.kCardType3DaiDuiZi;
-        if (groups[0] == 2 && n % 2 == 0)
-        {
-            return n == 4 ? CardType1.kCardTypeFlying2 : CardType1.kCardTypeFlying2;
-        }
-        if (n >= 5) return CardType1.kCardTypeContinuousCard;
-        return CardType1.kCardTypeOneCard;
+        if (groups[0] >= 3) return n == 3 ? CardType1.ThreeAndNone : CardType1.SAN_DAI_ER;
+        if (groups[0] == 2 && n % 2 == 0) return CardType1.LIANDUI;
+        if (n >= 5) return CardType1.SHUN_ZI;
+        return CardType1.DAN_ZHANG;
     }
 
-    private static PlayOutCardPdkF Pass(PdkBotView v) => new() { Pos = (byte)v.MyPos, Type = CardType1.kCardTypeNull };
+    private static PlayOutCardPdkF Pass(PdkBotView v) => new() { Pos = (byte)v.MyPos, Type = CardType1.Pass };
 
     private static PlayOutCardPdkF ClonePlay(PlayOutCardPdkF s) => new()
     {

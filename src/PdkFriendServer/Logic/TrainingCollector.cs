@@ -97,7 +97,7 @@ namespace PdkFriendServer.Logic
                 {
                     Pos = (byte)view.MyPos,
                     GameNum = view.MyHand.FirstOrDefault(c => playedIds.Contains(c.ID)).GameNum,
-                    Type = GameMessage.CardType1.TYPE_SINGLE,
+                    Type = GameMessage.CardType1.DAN_ZHANG,
                     Ids = playedIds.Select(id => (byte)id).ToArray()
                 } : view.MaxPlayCard,
                 Rule = view.Rule
