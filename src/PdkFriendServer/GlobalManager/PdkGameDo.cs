@@ -1,43 +1,49 @@
 using System;
+using System.Text;
+using GameData;
+using GameMessage.PaoDeKuaiF;
 using JalvaDor.Debug;
+using PdkFriendServer.Logic;
+using Server.Core;
+using Server.Data;
 
 namespace PdkFriendServer.GlobalManager
 {
     public class PdkGameDo : Server.GameDo
     {
-        PdkFriendServer.Logic.PdkGameMain Main;
+        PdkGameMain Main;
         int timeNum;
 
         public Server.Desk desk = null;
 
         public PdkGameDo(Server.Desk desk) : base(desk)
         {
-            Main = new PdkFriendServer.Logic.PdkGameMain(this);
+            Main = new PdkGameMain(this);
             this.desk = desk;
         }
 
         public override void DoZyxPack(Server.Pack.GamePack data)
         {
-            GameMessage.PaoDeKuaiF.PdkLogicInfo packInfo;
+            PdkLogicInfo packInfo;
             if (data.IsBinary)
             {
-                packInfo = Server.Core.MessagePackHelper.Deserialize<GameMessage.PaoDeKuaiF.PdkLogicInfo>(data.Data);
+                packInfo = MessagePackHelper.Deserialize<PdkLogicInfo>(data.Data);
             }
             else
             {
                 if (data.JsonData.Length < 10)
                 {
-                    byte[] isTuo = GameData.JsonPack.GetData<byte[]>(data.JsonData);
+                    byte[] tuoGuanPack = JsonPack.GetData<byte[]>(data.JsonData);
                     Debug.Info("收到托管包" + data.JsonData.Length.ToString());
-                    int index = (int)isTuo[0];
-                    if (isTuo[1] == 0)
+                    int index = tuoGuanPack[0];
+                    if (tuoGuanPack[1] == 0)
                     {
-                        Main.GamePack.Info.PlayTuoGauan[index] = isTuo[1];
-                        desk[index].SetDeposit(isTuo[1] == 1 ? true : false);
+                        Main.GamePack.Info.PlayTuoGauan[index] = tuoGuanPack[1];
+                        desk[index].SetDeposit(tuoGuanPack[1] == 1);
                     }
                     return;
                 }
-                packInfo = GameData.JsonPack.GetData<GameMessage.PaoDeKuaiF.PdkLogicInfo>(data.JsonData);
+                packInfo = JsonPack.GetData<PdkLogicInfo>(data.JsonData);
             }
 
             bool pass = Main.CheckPack(packInfo);
@@ -71,22 +77,21 @@ namespace PdkFriendServer.GlobalManager
 
         public void SendGamePack()
         {
-            string json = GameData.JsonPack.GetJson(Main.GamePack);
-            int cnt = desk.Count;
+            string json = JsonPack.GetJson(Main.GamePack);
 
             byte[] total = Server.MessageHelper.MessagePackSerialize(Main.GamePack);
             for (int i = 0; i < Main.GamePack.Info.PlayNum; i++)
             {
-                Server.Data.PlayerDataAsyc ac = desk[i];
-                if (ac == null || ac.isRobot) continue;
-                if (ac.ClientVer > 46)
+                PlayerDataAsyc player = desk[i];
+                if (player == null || player.isRobot) continue;
+                if (player.ClientVer > 46)
                 {
-                    ClearOtherCard(ac.seat, total, false);
+                    ClearOtherCard(player.seat, total, false);
                 }
                 else
                 {
-                    byte[] buffer = System.Text.Encoding.UTF8.GetBytes(json);
-                    ClearOtherCard(ac.seat, buffer, true);
+                    byte[] buffer = Encoding.UTF8.GetBytes(json);
+                    ClearOtherCard(player.seat, buffer, true);
                 }
             }
 
@@ -104,9 +109,9 @@ namespace PdkFriendServer.GlobalManager
                     SendPack(pos, packData);
                     return;
                 }
-                GameMessage.PaoDeKuaiF.PdkGamePack data = isOld ?
-                    GameData.JsonPack.GetData<GameMessage.PaoDeKuaiF.PdkGamePack>(System.Text.Encoding.UTF8.GetString(packData)) :
-                    Server.Core.MessagePackHelper.Deserialize<GameMessage.PaoDeKuaiF.PdkGamePack>(packData);
+                PdkGamePack data = isOld ?
+                    JsonPack.GetData<PdkGamePack>(Encoding.UTF8.GetString(packData)) :
+                    MessagePackHelper.Deserialize<PdkGamePack>(packData);
                 for (int i = 0; i < Main.GamePack.Info.PlayNum; i++)
                 {
                     if (i == pos) continue;
@@ -117,8 +122,8 @@ namespace PdkFriendServer.GlobalManager
                     }
                 }
                 byte[] cleared = isOld ?
-                    System.Text.Encoding.UTF8.GetBytes(GameData.JsonPack.GetJson(data)) :
-                    Server.Core.MessagePackHelper.Serialize(data);
+                    Encoding.UTF8.GetBytes(JsonPack.GetJson(data)) :
+                    MessagePackHelper.Serialize(data);
                 SendPack(pos, cleared);
             }
             catch (Exception ex)
@@ -137,11 +142,11 @@ namespace PdkFriendServer.GlobalManager
             Main.SetFriendGz();
             if (isOld)
             {
-                Main.GamePack = GameData.JsonPack.GetData<GameMessage.PaoDeKuaiF.PdkGamePack>(System.Text.Encoding.UTF8.GetString(data));
+                Main.GamePack = JsonPack.GetData<PdkGamePack>(Encoding.UTF8.GetString(data));
             }
             else
             {
-                Main.GamePack = Server.MessageHelper.MessagePackDeserialize<GameMessage.PaoDeKuaiF.PdkGamePack>(data);
+                Main.GamePack = Server.MessageHelper.MessagePackDeserialize<PdkGamePack>(data);
             }
             Main.LoadInit();
         }
@@ -169,19 +174,19 @@ namespace PdkFriendServer.GlobalManager
             if (seat < 0)
             {
                 int cnt = desk.Count;
-                byte[] total = Server.Core.MessagePackHelper.Serialize(Main.GamePack);
+                byte[] total = MessagePackHelper.Serialize(Main.GamePack);
                 for (int i = 0; i < cnt; i++)
                 {
-                    Server.Data.PlayerDataAsyc ac = desk[i];
-                    if (ac == null || ac.isRobot) continue;
-                    if (ac.ClientVer > 46)
+                    PlayerDataAsyc player = desk[i];
+                    if (player == null || player.isRobot) continue;
+                    if (player.ClientVer > 46)
                     {
-                        ClearOtherCard(ac.seat, total, false);
+                        ClearOtherCard(player.seat, total, false);
                     }
                     else
                     {
-                        byte[] buffer = System.Text.Encoding.UTF8.GetBytes(GameData.JsonPack.GetJson(Main.GamePack));
-                        ClearOtherCard(ac.seat, buffer, true);
+                        byte[] buffer = Encoding.UTF8.GetBytes(JsonPack.GetJson(Main.GamePack));
+                        ClearOtherCard(player.seat, buffer, true);
                     }
                 }
             }
@@ -192,7 +197,7 @@ namespace PdkFriendServer.GlobalManager
                     Debug.Error("逻辑错误!------{0},PlayerCnt:{1}", seat, desk.PlayerCnt);
                     return;
                 }
-                byte[] buffer = Server.Core.MessagePackHelper.Serialize(Main.GamePack);
+                byte[] buffer = MessagePackHelper.Serialize(Main.GamePack);
                 if (desk[seat].isRobot) return;
                 if (desk[seat].ClientVer > 46)
                 {
@@ -200,7 +205,7 @@ namespace PdkFriendServer.GlobalManager
                 }
                 else
                 {
-                    byte[] oldBuffer = System.Text.Encoding.UTF8.GetBytes(GameData.JsonPack.GetJson(Main.GamePack));
+                    byte[] oldBuffer = Encoding.UTF8.GetBytes(JsonPack.GetJson(Main.GamePack));
                     ClearOtherCard(seat, oldBuffer, true);
                 }
             }
