@@ -563,14 +563,14 @@ namespace PdkFriendServer.Logic
         public List<TCardInfoPdkF>[] SampleOpponentHands(TCardInfoPdkF[] myHand, PdkBotView view, Random rng)
         {
             int myPos = view.MyPos;
-            // The two opponent slots come from (MyPos + 0) % 3 and (MyPos + 1) % 3. These values
+            // The two opponent slots come from MyPos % 3 and (MyPos + 1) % 3. These values
             // index both ShenYuCard and the constraint lists, which RecordPassConstraint fills at
             // pos - 1.
-            int prev = (myPos + 0) % 3;
+            int prev = myPos % 3;
             int next = (myPos + 1) % 3;
 
-            var pool = new HashSet<byte>(_seenCardIds.Concat(NotDealt));
-            foreach (var c in myHand) pool.Add(c.ID);
+            var exclude = new HashSet<byte>(_seenCardIds.Concat(NotDealt));
+            foreach (var c in myHand) exclude.Add(c.ID);
 
             var candidates = new List<TCardInfoPdkF>();
             for (byte suit = 1; suit <= 4; suit++)
@@ -578,7 +578,7 @@ namespace PdkFriendServer.Logic
                 for (byte val = 1; val <= 13; val++)
                 {
                     byte cardId = (byte)((suit - 1) * 13 + val);
-                    if (!pool.Contains(cardId))
+                    if (!exclude.Contains(cardId))
                     {
                         int rank = val == 1 ? 14 : (val == 2 ? 16 : (int)val);
                         candidates.Add(new TCardInfoPdkF

@@ -17,18 +17,18 @@ public static class EndgameSolver
     /// <summary>
     /// Returns null outside the endgame limits or when no option applies.
     /// </summary>
-    public static PlayOutCardPdkF? Solve(TCardInfoPdkF[] hand, PdkBotView view, CardTracker tracker, System.Random rng)
+    public static PlayOutCardPdkF? Solve(TCardInfoPdkF[] hand, PdkBotView view, CardTracker tracker, Random rng)
     {
         // 终局求解：手牌数<=5 且 未知牌<=15 时求解
         if (hand.Length > 5 || tracker.UnknownCount(hand) > 15)
             return null;
 
         int me = view.MyPos;
-        int mod = me % 3;
-        int o1 = (me + 1) % 3;
+        int nextIdx = me % 3;
+        int afterNextIdx = (me + 1) % 3;
 
-        int need1 = view.ShenYuCard[mod];
-        int need2 = view.ShenYuCard[o1];
+        int need1 = view.ShenYuCard[nextIdx];
+        int need2 = view.ShenYuCard[afterNextIdx];
 
         var pool = GeneratePool(hand, tracker);
         // The unknown cards must be enough to fill both opponents' remaining counts.
@@ -56,10 +56,10 @@ public static class EndgameSolver
         foreach (var tip in opts)
         {
             int wins = 0;
-            var pool2 = hand.Where(c => c.GameState == 1).ToList();
-            if (tip.Count > 0) foreach (var c in tip) pool2.RemoveAll(h => h.ID == c.ID);
+            var myRest = hand.Where(c => c.GameState == 1).ToList();
+            if (tip.Count > 0) foreach (var c in tip) myRest.RemoveAll(h => h.ID == c.ID);
             // A move that empties the hand wins outright, so the search stops there.
-            if (pool2.Count == 0) { bestTip = tip; break; }
+            if (myRest.Count == 0) { bestTip = tip; break; }
 
             for (int simIdx = 0; simIdx < simPerOpt; simIdx++)
             {
@@ -85,7 +85,7 @@ public static class EndgameSolver
                 }
 
                 // The seat after mine acts first.
-                if (Simulate(sim1, sim2, new List<TCardInfoPdkF>(pool2), 0, sMax, sMaxPos, 0))
+                if (Simulate(sim1, sim2, new List<TCardInfoPdkF>(myRest), 0, sMax, sMaxPos, 0))
                     wins++;
             }
 
@@ -99,7 +99,7 @@ public static class EndgameSolver
         }
 
         if (bestTip.Count == 0)
-            return new PlayOutCardPdkF { Pos = (byte)me, Type = GameMessage.CardType1.Pass };
+            return new PlayOutCardPdkF { Pos = (byte)me, Type = CardType1.Pass };
 
         return new PlayOutCardPdkF
         {
@@ -176,7 +176,7 @@ public static class EndgameSolver
         return (int)Math.Min(result, 100);
     }
 
-    private static void Shuffle<T>(List<T> l, System.Random rng)
+    private static void Shuffle<T>(List<T> l, Random rng)
     {
         // Fisher–Yates shuffle gives every order the same chance.
         for (int i = l.Count - 1; i > 0; i--)

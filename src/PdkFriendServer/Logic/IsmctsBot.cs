@@ -1,6 +1,5 @@
 using GameFix.PaoDeKuaiF;
 using GameFix.Poker;
-using PdkFriendServer.Logic;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -94,9 +93,7 @@ namespace PdkFriendServer.Logic
             if (hand.Length == 0)
                 return Pass(view);
 
-            // ===== A. 解牌引擎：残局 / 锁定序列 =====
-
-            // A1. 残局搜索 (≤5张): 未知牌数 ≤15 时精确求解
+            // 残局搜索 (≤5张): 未知牌数 ≤15 时精确求解
             if (hand.Length <= 5 && _tracker.UnknownCount(hand) <= 15)
             {
                 // Exact solving is tried only with at most 5 cards in hand and at most 15 unknown
@@ -115,7 +112,7 @@ namespace PdkFriendServer.Logic
                 }
             }
 
-            // A2. 锁定序列检测: 如找到必胜序列则直接执行第一步
+            // 锁定序列检测: 如找到必胜序列则直接执行第一步
             if (hand.Length <= 8)
             {
                 // With at most 8 cards, a forced winning sequence is played one step at a time.
@@ -135,12 +132,12 @@ namespace PdkFriendServer.Logic
                 }
             }
 
-            // A3. 候选出牌生成
+            // 候选出牌生成
             var maxCard = view.MaxPlayCard;
             // GameNum ≤ 0 on the table card means this bot leads freely. Extra multi-card leads
             // are added only then, and passing is offered only when following.
             bool isNewRound = maxCard.GameNum <= 0;
-            var tips = GameFix.PaoDeKuaiF.PdkCardAlgorithm.GetTipCard(view.MaxPlayCard, hand, null,
+            var tips = PdkCardAlgorithm.GetTipCard(view.MaxPlayCard, hand, null,
                 view.Rule.AAAIsZhaDan, false);
             var validPlays = new List<(PlayOutCardPdkF play, bool isMulti)>();
             if (tips != null)
@@ -166,7 +163,7 @@ namespace PdkFriendServer.Logic
 
             var scored = new List<(PlayOutCardPdkF play, double winRate, int handMinPlays, bool isMulti)>();
 
-            // A4. 快速层：每个候选先用浅层模拟筛除
+            // 快速层：每个候选先用浅层模拟筛除
             foreach (var (play, isMulti) in validPlays)
             {
                 int wins = 0;
@@ -277,12 +274,11 @@ namespace PdkFriendServer.Logic
             }
 
             // ---- 领出偏置 ----
-            var _valCard = view.MaxPlayCard;
-            if (_valCard.GameNum <= 0)
+            if (maxCard.GameNum <= 0)
             {
                 // The deck maps rank 2 to GameNum 16. Holding one shifts single-card leads toward
                 // low ranks (≤6 gets +0.15) and away from high ones.
-                bool hasFlower16 = hand.Any(c => c.GameState == 1 && c.GameNum == 16);
+                bool hasTwo = hand.Any(c => c.GameState == 1 && c.GameNum == 16);
                 for (int i = 0; i < scored.Count; i++)
                 {
                     var s = scored[i]; var p = s.play;
@@ -290,7 +286,7 @@ namespace PdkFriendServer.Logic
                     if (p.Ids != null && p.Ids.Length == 1)
                     {
                         int gn = p.GameNum;
-                        if (hasFlower16)
+                        if (hasTwo)
                         {
                             if (gn <= 6) s.winRate += 0.15;
                             else if (gn <= 10) s.winRate += 0.05;
@@ -390,13 +386,13 @@ namespace PdkFriendServer.Logic
             // play at 0.68 or above win.
             if (validPlays.Any(p => p.isMulti))
             {
-                var firstSingle = scored.Where(s => s.isMulti).OrderByDescending(s => s.play.Ids?.Length ?? 0)
+                var longestMulti = scored.Where(s => s.isMulti).OrderByDescending(s => s.play.Ids?.Length ?? 0)
                     .ThenByDescending(s => s.winRate).FirstOrDefault();
-                if (firstSingle.play.Ids != null && firstSingle.play.Ids.Length > 0)
+                if (longestMulti.play.Ids != null && longestMulti.play.Ids.Length > 0)
                 {
                     double topRate = scored[0].winRate;
-                    if (firstSingle.winRate >= topRate * 0.85)
-                        best = firstSingle;
+                    if (longestMulti.winRate >= topRate * 0.85)
+                        best = longestMulti;
                 }
             }
 
@@ -504,7 +500,7 @@ namespace PdkFriendServer.Logic
                 var target = last.Pos == currentPlayer || last.GameNum == 0
                     ? new PlayOutCardPdkF()
                     : last;
-                var tips = GameFix.PaoDeKuaiF.PdkCardAlgorithm.GetTipCard(target, handA.ToArray(),
+                var tips = PdkCardAlgorithm.GetTipCard(target, handA.ToArray(),
                     null, false, false);
                 if (tips != null && tips.Count > 0)
                 {
@@ -531,7 +527,7 @@ namespace PdkFriendServer.Logic
                         handA = simHands[currentPlayer - 1];
                         if (handA.Count == 0)
                             return currentPlayer == me;
-                        var leadTips = GameFix.PaoDeKuaiF.PdkCardAlgorithm.GetTipCard(
+                        var leadTips = PdkCardAlgorithm.GetTipCard(
                             new PlayOutCardPdkF { GameNum = 0 }, handA.ToArray(), null, false, false);
                         if (leadTips != null && leadTips.Count > 0)
                         {

@@ -96,21 +96,21 @@ namespace PdkFriendServer.Logic
             }
 
             // 3. Triples
-            foreach (var g2 in groups.Where(g => g.Count() >= 3))
+            foreach (var g in groups.Where(g => g.Count() >= 3))
             {
-                var cards = g2.Take(3).ToList();
+                var cards = g.Take(3).ToList();
                 var play = MakePlay(cards, CardType1.ThreeAndNone);
                 if (!tracker.CanAnyoneBeat(fullHand, play))
                     candidates.Add((play, cards[0].GameNum * 10 + 3));
 
                 // Triple + two
-                var remaining2 = hand.Where(c => c.GameNum != g2.Key).Take(2).ToList();
-                if (remaining2.Count == 2)
+                var kickers = hand.Where(c => c.GameNum != g.Key).Take(2).ToList();
+                if (kickers.Count == 2)
                 {
-                    var combo = cards.Concat(remaining2).ToList();
-                    var tp = MakePlay(combo, CardType1.SAN_DAI_ER);
-                    if (!tracker.CanAnyoneBeat(fullHand, tp))
-                        candidates.Add((tp, combo[0].GameNum * 10 + 5));
+                    var combo = cards.Concat(kickers).ToList();
+                    var withKickers = MakePlay(combo, CardType1.SAN_DAI_ER);
+                    if (!tracker.CanAnyoneBeat(fullHand, withKickers))
+                        candidates.Add((withKickers, combo[0].GameNum * 10 + 5));
                 }
             }
 
@@ -120,12 +120,12 @@ namespace PdkFriendServer.Logic
                 candidates.Add(straight.Value);
 
             // 5. Single - only if unbeatable (rare)
-            foreach (var g3 in hand.OrderByDescending(c => c.GameNum).Select(c => new List<TCardInfoPdkF> { c }))
+            foreach (var single in hand.OrderByDescending(c => c.GameNum).Select(c => new List<TCardInfoPdkF> { c }))
             {
-                var play = MakePlay(g3, CardType1.DAN_ZHANG);
+                var play = MakePlay(single, CardType1.DAN_ZHANG);
                 if (!tracker.CanAnyoneBeat(fullHand, play))
                 {
-                    candidates.Add((play, g3[0].GameNum));
+                    candidates.Add((play, single[0].GameNum));
                     break;
                 }
             }

@@ -48,7 +48,7 @@ public class NeuralBot : IPdkBot
         // Tracker is updated here too so it reflects this view before any later decision.
         _tracker.Update(view);
         int minPlays = HandOptimizer.MinPlays(view.MyHand);
-        return minPlays < 7 && minPlays <= 3;
+        return minPlays <= 3;
     }
 
     public PlayOutCardPdkF DecidePlay(PdkBotView view)
@@ -146,10 +146,10 @@ public class NeuralBot : IPdkBot
     private float[] EncodeAfterPlay(PdkBotView view, TCardInfoPdkF[] afterHand, PlayOutCardPdkF play)
     {
         // Card ids are passed only for a play with a nonzero Type and ids; otherwise null.
-        int[]? cardGameNums = play.Type == 0 || play.Ids == null
+        int[]? playedIds = play.Type == CardType1.Pass || play.Ids == null
             ? null
             : play.Ids.Select(id => (int)id).ToArray();
-        return TrainingCollector.EncodeAfterPlay(view, _tracker, afterHand, cardGameNums);
+        return TrainingCollector.EncodeAfterPlay(view, _tracker, afterHand, playedIds);
     }
 
     private float[] EncodeState(PdkBotView view)
@@ -321,7 +321,7 @@ public class NeuralBot : IPdkBot
     private static PlayOutCardPdkF Pass(PdkBotView v) => new()
     {
         Pos = (byte)v.MyPos,
-        Type = 0
+        Type = CardType1.Pass
     };
 
     /// <summary>

@@ -99,8 +99,8 @@ namespace PdkFriendServer.Logic
                 else score -= 80;
             }
 
-            int gameNum = view.MyHand.Length - remainingAfter;
-            score += gameNum * 8;
+            int playedCount = view.MyHand.Length - remainingAfter;
+            score += playedCount * 8;
 
             if (play.Type != CardType1.Pass) score += 60;
 

@@ -79,8 +79,8 @@ public class SOIsmctsBot : IPdkBot
         int myPos = view.MyPos;
         // The first sampled opponent takes the count at index myPos % 3, which with 1-based seats
         // is the seat after mine; index (myPos + 1) % 3 is the seat after that.
-        int shenyuMy = view.ShenYuCard[myPos % 3];
-        int shenyuNext = view.ShenYuCard[(myPos + 1) % 3];
+        int shenyuO1 = view.ShenYuCard[myPos % 3];
+        int shenyuO2 = view.ShenYuCard[(myPos + 1) % 3];
 
         // The tracker's pool: every dealt card neither in my hand nor already played.
         var unknown = _tracker.GetUnknownPool(myHand);
@@ -93,8 +93,8 @@ public class SOIsmctsBot : IPdkBot
         for (int i = 0; i < numRolls; i++)
         {
             Shuffle(unknown, _rng);
-            cachedO1[i] = unknown.Take(shenyuMy).ToArray();
-            cachedO2[i] = unknown.Skip(shenyuMy).Take(shenyuNext).ToArray();
+            cachedO1[i] = unknown.Take(shenyuO1).ToArray();
+            cachedO2[i] = unknown.Skip(shenyuO1).Take(shenyuO2).ToArray();
         }
 
         int rollIdx = 0, realSims = 0;
@@ -146,7 +146,7 @@ public class SOIsmctsBot : IPdkBot
             Shuffle(unknown, _rng);
             int shenyu1 = view.ShenYuCard[myPos % 3];
             o1 = unknown.Take(shenyu1).ToList();
-            o2 = unknown.Skip(shenyu1).Take((int)view.ShenYuCard[(myPos + 1) % 3]).ToList();
+            o2 = unknown.Skip(shenyu1).Take(view.ShenYuCard[(myPos + 1) % 3]).ToList();
         }
 
         int current, maxPlayer;
@@ -346,7 +346,7 @@ public class SOIsmctsBot : IPdkBot
     private static PlayOutCardPdkF ClonePlay(PlayOutCardPdkF s) => new()
     {
         Pos = s.Pos, GameNum = s.GameNum, Type = s.Type,
-        Ids = s.Ids?.ToArray() ?? null
+        Ids = s.Ids?.ToArray()
     };
 
     private static void Shuffle<T>(List<T> list, Random rng)

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using GameMessage.PaoDeKuaiF;
-using Server;
-using JalvaDor.Debug;
 
 namespace PdkFriendServer.Logic
 {
@@ -78,7 +76,7 @@ namespace PdkFriendServer.Logic
         /// 在 view 上模拟出牌，重新编码出牌后的状态，返回编码结果。
         /// </summary>
         public static float[] EncodeAfterPlay(PdkBotView view, CardTracker tracker,
-            GameMessage.PaoDeKuaiF.TCardInfoPdkF[] afterHand, int[] playedIds)
+            TCardInfoPdkF[] afterHand, int[] playedIds)
         {
             int playedCount = playedIds?.Length ?? 0;
 
@@ -93,11 +91,11 @@ namespace PdkFriendServer.Logic
                 MyHand = afterHand,
                 MyPos = view.MyPos,
                 ShenYuCard = afterShenyu,
-                MaxPlayCard = (playedIds != null && playedIds.Length > 0) ? new GameMessage.PaoDeKuaiF.PlayOutCardPdkF
+                MaxPlayCard = (playedIds != null && playedIds.Length > 0) ? new PlayOutCardPdkF
                 {
                     Pos = (byte)view.MyPos,
                     GameNum = view.MyHand.FirstOrDefault(c => playedIds.Contains(c.ID)).GameNum,
-                    Type = GameMessage.CardType1.DAN_ZHANG,
+                    Type = CardType1.DAN_ZHANG,
                     Ids = playedIds.Select(id => (byte)id).ToArray()
                 } : view.MaxPlayCard,
                 Rule = view.Rule
@@ -185,9 +183,9 @@ namespace PdkFriendServer.Logic
         }
 
         /// <summary>出牌 → 动作索引，不出（过）为 NumRanks</summary>
-        public static int ActionToIdx(GameMessage.PaoDeKuaiF.PlayOutCardPdkF play)
+        public static int ActionToIdx(PlayOutCardPdkF play)
         {
-            if (play.Type == default(GameMessage.CardType1) || play.Ids == null || play.Ids.Length == 0) return NumRanks;
+            if (play.Type == CardType1.Pass || play.Ids == null || play.Ids.Length == 0) return NumRanks;
             return RankToIdx(play.GameNum);
         }
 
