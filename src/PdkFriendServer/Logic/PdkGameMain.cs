@@ -1408,13 +1408,13 @@ namespace PdkFriendServer.Logic
             else if (GamePack.Info.BaoPos > 0 && chupaoPos > 0)
             {
                 //包庄未赢
-                bool rb = GamePack.Info.BaoPos != chupaoPos;
-                if (rb)
+                bool baoLost = GamePack.Info.BaoPos != chupaoPos;
+                if (baoLost)
                 {
                     GamePack.Info.OverPos = chupaoPos;
                 }
 
-                return rb;
+                return baoLost;
             }
             else
             {
